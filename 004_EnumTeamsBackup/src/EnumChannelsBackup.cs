@@ -109,7 +109,7 @@ namespace EnumTeamsBackup
             {
                 if (!CheckCanContinue()) return;
 
-                Context.teamsBackupProgressWriter.MarkInProgress(TeamsEntryItemKind.Teams, teams.TeamDisplayName, teams.Channels.Count().ToString());
+                Context.teamsBackupProgressWriter.MarkInProgress(TeamsEntryItemKind.Channel, teams.TeamDisplayName, teams.Channels.Count().ToString());
                 UpdateTeamMapping(teams, StatusProcessing);
 
                 foreach (var channel in teams.Channels)
@@ -140,7 +140,7 @@ namespace EnumTeamsBackup
                 }
             }
             catch (Exception ex) {
-                Context.teamsBackupProgressWriter.MarkFailed(TeamsEntryItemKind.Teams, teams.TeamDisplayName, ex.Message);
+                Context.teamsBackupProgressWriter.MarkFailed(TeamsEntryItemKind.Channel, teams.TeamDisplayName, ex.Message);
                 UpdateTeamMapping(teams, StatusFailed);
             }
             finally {
@@ -156,12 +156,12 @@ namespace EnumTeamsBackup
             if (!CheckCanContinue())
             {
                 UpdateTeamMapping(teams, StatusStopped);
-                Context.teamsBackupProgressWriter.MarkStopped( TeamsEntryItemKind.Teams, teams.TeamDisplayName, "Job is Stopped By User");
+                Context.teamsBackupProgressWriter.MarkStopped( TeamsEntryItemKind.Channel, teams.TeamDisplayName, "Job is Stopped By User");
                 return;
             }
 
             UpdateTeamMapping(teams, StatusCompleted);
-            Context.teamsBackupProgressWriter.MarkSuccess(TeamsEntryItemKind.Teams, teams.TeamDisplayName);
+            Context.teamsBackupProgressWriter.MarkSuccess(TeamsEntryItemKind.Channel, teams.TeamDisplayName);
         }
 
         private void UpdateTeamMapping(TeamWithChannels teams, string status)
@@ -189,9 +189,9 @@ namespace EnumTeamsBackup
             {
                 ChannelKey = channelCtx.ChannelId,
                 ChannelName = channelCtx.ChannelDisplayName,
-                Kind = TeamsEntryActiveItemKind.ChatGroup,
+                Kind = TeamsEntryActiveItemKind.Channel,
                 DestinationDomain = channelCtx.ChannelBackupFolder,
-                Status = TeamsEntryActiveItemsStatus.InProgress
+                Status = TeamsEntryActiveItemsStatus.Process
             };
             TeamsReportItems teamsReportItems = new TeamsReportItems() 
             { 
@@ -206,7 +206,7 @@ namespace EnumTeamsBackup
             ResourceSyncState state = new ResourceSyncState()
             {
                 JobId = Context.Job.Id,
-                ResourceType = SyncResourceType.Channel,
+                ResourceType = SyncResourceType.ChannelMessages,
                 ResourceId = channelCtx.ChannelId
             };
             try
@@ -215,7 +215,7 @@ namespace EnumTeamsBackup
                 if (!CheckCanContinue()) {
                     // Only the team entry is marked stopped; the finally block still adds a report
                     // item whose status is null.
-                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Teams, channelCtx.TeamsDisplayName, "Job is Stopped By User");
+                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Channel, channelCtx.TeamsDisplayName, "Job is Stopped By User");
                     return;
                 }
 
@@ -228,14 +228,14 @@ namespace EnumTeamsBackup
                 }
                 else
                 {
-                    state = Context.JsonSyncStateRepository.Get(Context.Job.Id, SyncResourceType.Channel, channelCtx.ChannelId);
+                    state = Context.JsonSyncStateRepository.Get(Context.Job.Id, SyncResourceType.ChannelMessages, channelCtx.ChannelId);
                     // A first incremental run with no stored state starts from a null delta link,
                     // which is the same as a full fetch.
                     if (state == null)
                     {
                         state = new ResourceSyncState();
                         state.JobId = Context.Job.Id;
-                        state.ResourceType = SyncResourceType.Channel;
+                        state.ResourceType = SyncResourceType.ChannelMessages;
                         state.ResourceId = channelCtx.ChannelId;
                     }
                 }
@@ -304,16 +304,16 @@ namespace EnumTeamsBackup
                 // does not fall back to a full fetch.
                 state.DeltaLink = newDeltaLink ?? state.DeltaLink;
                 state.LastSyncedAt = DateTime.UtcNow;
-                state.Status = SyncStatus.Success;
+                state.Status = SyncStatus.Synced;
                 state.ErrorMessage = null;
                 Context.JsonSyncStateRepository.Save(state);
 
                 teamsReportItems.MessageCount = mergedFlatMessages.Count;
-                activeEntry.Status = TeamsEntryActiveItemsStatus.Completed;
+                activeEntry.Status = TeamsEntryActiveItemsStatus.Success;
                 activeEntry.totalMsg = mergedFlatMessages.Count.ToString();
                 teamsReportItems.Status = "Success";
                 Context.teamsBackupProgressWriter.SetActiveItem(activeEntry);
-                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Teams, channelCtx.TeamsDisplayName, ++count.SuccessCount , count.FailureCount);
+                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Channel, channelCtx.TeamsDisplayName, ++count.SuccessCount , count.FailureCount);
             }
             catch ( Exception ex)
             {
@@ -325,7 +325,7 @@ namespace EnumTeamsBackup
                 // In Full mode this saves a state with a null delta link, so the next incremental
                 // run of this channel starts from scratch.
                 Context.JsonSyncStateRepository.Save(state);
-                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Teams, channelCtx.TeamsDisplayName, count.SuccessCount, ++count.FailureCount);
+                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Channel, channelCtx.TeamsDisplayName, count.SuccessCount, ++count.FailureCount);
                 Context.teamsBackupProgressWriter.SetActiveItem(activeEntry);
                 LogError(ex);
             }

@@ -90,7 +90,7 @@ namespace EnumTeamsBackup
             {
                 var userChatsFolder = PathHelper.getUserChatsFolder(Context.Job.DestinationPath, user.Email);
 
-                Context.teamsBackupProgressWriter.MarkInProgress(TeamsEntryItemKind.user, user.Email);
+                Context.teamsBackupProgressWriter.MarkInProgress(TeamsEntryItemKind.Chat, user.Email, null);
 
                 UpdateUserMapping(user, StatusProcessing);
 
@@ -134,7 +134,7 @@ namespace EnumTeamsBackup
                 // The total counts both one-to-one and group chats, including group chats that
                 // will only be copied.
                 int total = chats.Count + groupChat.Count;
-                Context.teamsBackupProgressWriter.MarkInProgress(TeamsEntryItemKind.user, user.Email, total.ToString());
+                Context.teamsBackupProgressWriter.MarkInProgress(TeamsEntryItemKind.Chat, user.Email, total.ToString());
 
                 ChatsItemsBackup(chatCtx, count);
                 GroupItemsBackup(groupChat, chatCtx, count);
@@ -162,17 +162,17 @@ namespace EnumTeamsBackup
             if (!CheckCanContinue())
             {
                 UpdateUserMapping(user, StatusStopped);
-                Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.user, user.Email, "Job is Stopped By User");
+                Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Chat, user.Email, "Job is Stopped By User");
             }
             else if (!string.IsNullOrEmpty(Context.error))
             {
                 UpdateUserMapping(user, StatusFailed, Context.error);
-                Context.teamsBackupProgressWriter.MarkFailed(TeamsEntryItemKind.user, user.Email, Context.error);
+                Context.teamsBackupProgressWriter.MarkFailed(TeamsEntryItemKind.Chat, user.Email, Context.error);
             }
             else
             {
                 UpdateUserMapping(user, StatusCompleted);
-                Context.teamsBackupProgressWriter.MarkSuccess(TeamsEntryItemKind.user, user.Email);
+                Context.teamsBackupProgressWriter.MarkSuccess(TeamsEntryItemKind.Chat, user.Email);
             }
         }
         private void UpdateUserMapping(CommonApi.User user, string status, string remark = null)
@@ -274,9 +274,9 @@ namespace EnumTeamsBackup
             {
                 ChannelKey = chatGroupCtx.GroupId,
                 ChannelName = chatGroupCtx.GroupName,
-                Kind = TeamsEntryActiveItemKind.group,
+                Kind = TeamsEntryActiveItemKind.GroupChat,
                 DestinationDomain = chatGroupCtx.UserGroupFolderPath,
-                Status = TeamsEntryActiveItemsStatus.inProgress
+                Status = TeamsEntryActiveItemsStatus.Process
             };
 
             var userCount = new UsersReportItems
@@ -294,7 +294,7 @@ namespace EnumTeamsBackup
             var syncState = new ResourceSyncState
             {
                 JobId = Context.Job.Id,
-                ResourceType = SyncResourceType.GroupChat,
+                ResourceType = SyncResourceType.Groups,
                 ResourceId =  chatGroupCtx.GroupId                
             };
 
@@ -305,7 +305,7 @@ namespace EnumTeamsBackup
 
                 if (!CheckCanContinue())
                 {
-                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.group, chatGroupCtx.GroupName, "Job is Stopped By User");
+                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Group, chatGroupCtx.GroupName, "Job is Stopped By User");
                     // When stopped before any work starts, the method returns, and the finally
                     // block still records the empty report row.
                     return;
@@ -323,14 +323,14 @@ namespace EnumTeamsBackup
                 {
                     // INCREMENTAL → load previous sync state
                     var previous = Context.JsonSyncStateRepository.Get(
-                    Context.Job.Id,SyncResourceType.GroupChat, chatGroupCtx.GroupId);
+                    Context.Job.Id,SyncResourceType.Groups, chatGroupCtx.GroupId);
 
                     // No stored state means this chat has never synced, so the watermark stays
                     // null and all messages within the date filters are fetched.
                     syncState = previous ?? new ResourceSyncState
                     {
                         JobId = Context.Job.Id,
-                        ResourceType = SyncResourceType.GroupChat,
+                        ResourceType = SyncResourceType.Groups,
                         ResourceId = chatGroupCtx.GroupId
                     };
                 }
@@ -343,7 +343,7 @@ namespace EnumTeamsBackup
                     chatId: chatGroupCtx.GroupId,
                     fromDate: Context.Job.FilterOptions.FromDate,
                     toDate: Context.Job.FilterOptions.ToDate,
-                    lastSyncedAt: isFullBackup ? null : syncState.LastSyncedAt
+                    syncDate: isFullBackup ? null : syncState.LastSyncedAt
                 );
                 }
                 catch (Exception)
@@ -450,15 +450,15 @@ namespace EnumTeamsBackup
                 // UTC time becomes the watermark.
                 syncState.LastSyncedAt =
                      lastMessageTime ?? DateTime.UtcNow;
-                syncState.Status = SyncStatus.Success;
+                syncState.Status = SyncStatus.Synced;
                 syncState.ErrorMessage = null;
 
                 Context.JsonSyncStateRepository.Save(syncState);
 
-                active.Status = TeamsEntryActiveItemsStatus.completed;
+                active.Status = TeamsEntryActiveItemsStatus.Success;
                 active.totalMsg = mergedMessages.Count.ToString();
                 userCount.Status = "Success";
-                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.user,
+                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Chat,
                     chatGroupCtx.UserEmail, ++count.SuccessCount, count.FailureCount);
                 Context.teamsBackupProgressWriter.SetActiveItem(active);
 
@@ -468,14 +468,14 @@ namespace EnumTeamsBackup
                 userCount.Status = StatusFailed;
                 userCount.Remark = ex.Message;
 
-                active.Status = TeamsEntryActiveItemsStatus.fail;
+                active.Status = TeamsEntryActiveItemsStatus.Failed;
                 syncState.Status = SyncStatus.Failed;
                 syncState.ErrorMessage = ex.Message;
                 // On failure the sync state is still saved with a Failed status. In incremental
                 // mode it keeps the previously loaded LastSyncedAt, so the next run retries from
                 // the same point.
                 Context.JsonSyncStateRepository.Save(syncState);
-                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.group,
+                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Group,
                     chatGroupCtx.UserEmail, count.SuccessCount, ++count.FailureCount);
                 Context.teamsBackupProgressWriter.SetActiveItem(active);
                 LogError(ex);
@@ -496,9 +496,9 @@ namespace EnumTeamsBackup
             {
                 ChannelKey = chat.ChatId,
                 ChannelName = chatCtx.UserDisplayName,
-                Kind = TeamsEntryActiveItemKind.user,
+                Kind = TeamsEntryActiveItemKind.ChatOneToOne,
                 DestinationDomain = chat.PartnerDisplayName,
-                Status = TeamsEntryActiveItemsStatus.inProgress
+                Status = TeamsEntryActiveItemsStatus.Process
             };
 
             var userCount = new UsersReportItems
@@ -526,7 +526,7 @@ namespace EnumTeamsBackup
                 Context.teamsBackupProgressWriter.SetActiveItem(active);
                 if (!CheckCanContinue())
                 {
-                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.user, chatCtx.UserDisplayName,"Job is Stopped By User");
+                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Chat, chatCtx.UserDisplayName,"Job is Stopped By User");
                     return;
                 }
 
@@ -558,7 +558,7 @@ namespace EnumTeamsBackup
                         chatId: chat.ChatId,
                         fromDate: Context.Job.FilterOptions.FromDate,
                         toDate: Context.Job.FilterOptions.ToDate,
-                        lastSyncedAt: isFullBackup ? null : syncState.LastSyncedAt );
+                        syncDate: isFullBackup ? null : syncState.LastSyncedAt );
                 DateTime? lastMessageTime =
                         messages.Count > 0
                         ? messages
@@ -640,15 +640,15 @@ namespace EnumTeamsBackup
 
                 syncState.LastSyncedAt =
                     lastMessageTime ?? DateTime.UtcNow;
-                syncState.Status = SyncStatus.Success;
+                syncState.Status = SyncStatus.Synced;
                 syncState.ErrorMessage = null;
 
                 Context.JsonSyncStateRepository.Save(syncState);
 
-                active.Status = TeamsEntryActiveItemsStatus.completed;
+                active.Status = TeamsEntryActiveItemsStatus.Success;
                 active.totalMsg = mergedMessages.Count.ToString();
                 userCount.Status = "Success";
-                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.user,
+                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Chat,
                     chatCtx.UserEmail, ++count.SuccessCount, count.FailureCount);
                 Context.teamsBackupProgressWriter.SetActiveItem(active);
             }
@@ -657,13 +657,13 @@ namespace EnumTeamsBackup
                 userCount.Status = StatusFailed;
                 userCount.Remark = ex.Message;
 
-                active.Status = TeamsEntryActiveItemsStatus.fail;
+                active.Status = TeamsEntryActiveItemsStatus.Failed;
                 syncState.Status = SyncStatus.Failed;
                 syncState.ErrorMessage = ex.Message;
                 // On failure the sync state is still saved with a Failed status, keeping the
                 // earlier watermark so that the next incremental run retries from the same point.
                 Context.JsonSyncStateRepository.Save(syncState);
-                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.user,
+                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Chat,
                     chatCtx.UserEmail, count.SuccessCount, ++count.FailureCount);
                 Context.teamsBackupProgressWriter.SetActiveItem(active);
                 LogError(ex);

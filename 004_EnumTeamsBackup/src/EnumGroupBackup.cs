@@ -103,7 +103,7 @@ namespace EnumTeamsBackup
                                 ChannelName = displayName,
                                 Kind = TeamsEntryActiveItemKind.GroupChat,
                                 DestinationDomain = groupFolder,
-                                Status=TeamsEntryActiveItemsStatus.IDLE,
+                                Status=TeamsEntryActiveItemsStatus.Process,
                             };
                             try
                             {
@@ -113,7 +113,7 @@ namespace EnumTeamsBackup
                                 if (!string.IsNullOrEmpty(error))
                                 {
                                     Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Group, _groupReadWriteIdDashBoard, statisticalCount.SuccessCount, ++statisticalCount.FailureCount);
-                                    teamsItem.Status=TeamsEntryActiveItemsStatus.ERROR;
+                                    teamsItem.Status=TeamsEntryActiveItemsStatus.Failed;
                                     Context.teamsBackupProgressWriter.SetActiveItem(teamsItem);
                                     groups = new List<GroupChatSummary>();
                                     return;
@@ -164,7 +164,7 @@ namespace EnumTeamsBackup
                                 // user.
                                 Context.ProcessedGroupChatKeys[group.ChatId] = sharedHtmlPath;
                                 Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Group, _groupReadWriteIdDashBoard, ++statisticalCount.SuccessCount, statisticalCount.FailureCount);
-                                teamsItem.Status=TeamsEntryActiveItemsStatus.COMPLETE;
+                                teamsItem.Status=TeamsEntryActiveItemsStatus.Success;
                                 Context.teamsBackupProgressWriter.SetActiveItem(teamsItem);
                             }
                             catch (Exception ex)

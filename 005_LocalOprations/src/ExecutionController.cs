@@ -44,8 +44,6 @@ namespace LocalOprations
             var executionState = _executionStateReader.Read();
             switch (executionState.Status)
             {
-                case JobExecutionStateEnum.Started:
-                    break;
                 case JobExecutionStateEnum.Stopped:
                     Stop();
                     break;

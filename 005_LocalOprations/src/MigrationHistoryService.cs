@@ -202,9 +202,9 @@ namespace LocalOprations
             {
                 if (!_mutexesByDirectory.TryGetValue(directory, out var mutex))
                 {
-                    // Only backslashes are replaced, and names longer than the OS limit make the
+                    // Path separators are replaced, and names longer than the OS limit make the
                     // Mutex constructor throw, which the callers swallow.
-                    var sanitizedName = "Global\\MigrationHistory_" + directory.Replace("\\", "_");
+                    var sanitizedName = "Global\\MigrationHistory_" + directory.Replace("\\", "_").Replace("/", "_");
                     mutex = new Mutex(false, sanitizedName);
                     _mutexesByDirectory[directory] = mutex;
                 }

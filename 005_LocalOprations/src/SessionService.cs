@@ -45,10 +45,10 @@ namespace LocalOprations
             try
             {
                 _filePath = PathHelper.GetSessionsListFilePath(jobId);
-                // The "Global\" prefix makes the mutex visible across sessions. Backslashes and
+                // The "Global\" prefix makes the mutex visible across sessions. Path separators and
                 // colons are removed from the path so the name is valid, for example C:\a\s.xml
                 // becomes Global\XmlSession_C_a_s.xml.
-                var mutexName = "Global\\XmlSession_" + _filePath.Replace("\\", "_").Replace(":", "");
+                var mutexName = "Global\\XmlSession_" + _filePath.Replace("\\", "_").Replace("/", "_").Replace(":", "");
                 _mutex = new Mutex(false, mutexName);
             }
             catch

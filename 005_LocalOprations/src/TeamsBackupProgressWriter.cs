@@ -36,7 +36,7 @@ namespace LocalOprations
                 if (report.Files == null) return;
                 foreach (var f in report.Files)
                 {
-                    f.Status = TeamsEntryItemsStatus.Scheduled;
+                    f.Status = TeamsEntryItemsStatus.Queued;
                     f.InProgress = false;
                     f.Remark = null;
                     f.NumOfFailed = null;
@@ -62,7 +62,7 @@ namespace LocalOprations
                 // destinationPath needs its own trailing separator.
                 entries.Add(new TeamsEntryItem
                 {
-                    Kind = TeamsEntryItemKind.Team,
+                    Kind = TeamsEntryItemKind.Channel,
                     TeamName = t.teamName,
                     emailOwner = t.emailOwner,
                     DestinationPath = destinationPath + "Teams",
@@ -70,7 +70,7 @@ namespace LocalOprations
                     NumOfSuccess = null,
                     NumOfFailed = null,
                     TotalChats = null,
-                    Status = TeamsEntryItemsStatus.Scheduled,
+                    Status = TeamsEntryItemsStatus.Queued,
                     InProgress = false
                 });
             }
@@ -80,7 +80,7 @@ namespace LocalOprations
                 // the trailing separator.
                 entries.Add(new TeamsEntryItem
                 {
-                    Kind = TeamsEntryItemKind.User,
+                    Kind = TeamsEntryItemKind.Chat,
                     UserName = u.userName,
                     emailOwner = u.emailOwner,
                     DestinationPath = destinationPath + "Users-Chat",
@@ -88,7 +88,7 @@ namespace LocalOprations
                     NumOfSuccess = null,
                     NumOfFailed = null,
                     TotalChats = null,
-                    Status = TeamsEntryItemsStatus.Scheduled,
+                    Status = TeamsEntryItemsStatus.Queued,
                     InProgress = false
                 });
             }
@@ -130,7 +130,7 @@ namespace LocalOprations
                     // emailOwner. Callers that pass the email for users should not expect this
                     // entry to be matched again.
                     entry = new TeamsEntryItem { Kind = kind };
-                    if (kind == TeamsEntryItemKind.Team) entry.TeamName = name;
+                    if (kind == TeamsEntryItemKind.Channel) entry.TeamName = name;
                     else entry.UserName = name;
                     report.Files.Add(entry);
                 }
@@ -145,7 +145,7 @@ namespace LocalOprations
         private static bool Matches(TeamsEntryItem e, TeamsEntryItemKind kind, string name)
         {
             if (e.Kind != kind) return false;
-            return kind == TeamsEntryItemKind.Team
+            return kind == TeamsEntryItemKind.Channel
                 ? e.TeamName == name
                 : e.emailOwner == name;
         }
@@ -154,7 +154,7 @@ namespace LocalOprations
         {
             UpdateEntry(kind, name, e =>
             {
-                e.Status = TeamsEntryItemsStatus.Transcribing;
+                e.Status = TeamsEntryItemsStatus.Syncing;
                 e.InProgress = true;
                 e.Remark = null;
                 e.TotalChats = totalConnection;
@@ -169,7 +169,7 @@ namespace LocalOprations
         {
             UpdateEntry(kind, name, e =>
             {
-                e.Status = TeamsEntryItemsStatus.Transcribing;
+                e.Status = TeamsEntryItemsStatus.Syncing;
                 e.InProgress = false;
                e.TotalChats = totalChats;
             });
@@ -178,7 +178,7 @@ namespace LocalOprations
         {
             UpdateEntry(kind, name, e =>
             {
-                e.Status = TeamsEntryItemsStatus.Completed;
+                e.Status = TeamsEntryItemsStatus.Success;
                 e.InProgress = false;
             });
         }
@@ -224,7 +224,7 @@ namespace LocalOprations
         {
             UpdateEntry(kind, name, e =>
             {
-                e.Status = TeamsEntryItemsStatus.Killed;
+                e.Status = TeamsEntryItemsStatus.Stopped;
                 e.InProgress = false;
                 e.Remark = remark;
             });

@@ -78,7 +78,7 @@ namespace AldeNor
             return teams;
         }
 
-        public ChannelsBackupServices(TokkenHandler tokkenHandler, LogGenerator logger) : base(tokkenHandler, logger)
+        public ChannelsBackupServices(TokkenHandler tokkenHandler, LogGenerator logger) : base(tokkenHandler, logger, null)
         {
         }
         public ChannelsBackupServices(TokkenHandler tokkenHandler, LogGenerator logger, ExecutionController ctrl) : base(tokkenHandler, logger, ctrl)

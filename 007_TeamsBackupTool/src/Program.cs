@@ -25,7 +25,7 @@ namespace TeamsBackupTool
 
         public static void Main(string[] args)
         {
-            LogGenerator loggerDEL = new LogGenerator("EXE_CONTEXT");
+            LogGenerator loggerDEL = new LogGenerator("EXE_CONTEXT", GetArgument(args, "--jobId"));
             try
             {
                 Console.WriteLine("Backup Engine Started");
@@ -55,7 +55,7 @@ namespace TeamsBackupTool
                     LogGenerator loggerJob = new LogGenerator("JOB_CONTEXT_session" + sessionId, job.Id);
                     // The progress status is set before the shared metadata file, so progress
                     // shows InProgress even if the metadata update fails.
-                    progress.SetJobStatus(JobExecutionStateEnum.InProgress);
+                    progress.SetJobStatus(JobExecutionStateEnum.Active);
 
                     // Update job metadata
                     UpdateJobMetadata(job.Id, r =>
@@ -63,7 +63,7 @@ namespace TeamsBackupTool
                         var localJob = r.ListOfJobs.FirstOrDefault(x => x.JobId == job.Id);
                         if (localJob != null)
                         {
-                            localJob.Status  = JobExecutionStateEnum.InProgress;
+                            localJob.Status  = JobExecutionStateEnum.Active;
                             localJob.LastRun = DateTime.UtcNow;
                         }
                         else
@@ -163,7 +163,7 @@ namespace TeamsBackupTool
                                 UpdateJobMetadata(job.Id, r =>
                                 {
                                     var localJob = r.ListOfJobs.FirstOrDefault(x => x.JobId == job.Id);
-                                    if (localJob != null) localJob.Status = JobExecutionStateEnum.Aborted;
+                                    if (localJob != null) localJob.Status = JobExecutionStateEnum.Stopped;
                                     else loggerJob.WriteLog("[WARB]:not found any  Jobs");
                                 });
                                 EndSession(sessionService, sessionId, loggerDEL, "Stopped", "Job is Stopped by User");

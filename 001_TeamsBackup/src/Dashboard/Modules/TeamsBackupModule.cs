@@ -44,12 +44,12 @@ namespace Dashboard.Modules
         {
             // Any kind other than Team or User falls through to the fixed "Common Groups" labels,
             // and the record's own names are ignored.
-            if (dto.Kind == TeamsEntryItemKind.Team)
+            if (dto.Kind == TeamsEntryItemKind.Channel)
             {
                 target.PrimaryText = dto.TeamName;
                 target.SecondaryText = "Teams";
             }
-            else if (dto.Kind == TeamsEntryItemKind.User)
+            else if (dto.Kind == TeamsEntryItemKind.Chat)
             {
                 target.PrimaryText = dto.UserName;
                 target.SecondaryText = "User : " + dto.emailOwner;
@@ -85,7 +85,7 @@ namespace Dashboard.Modules
         /// </summary>
         public string GetFileKey(TeamsEntryItem e)
         {
-            if (e.Kind == TeamsEntryItemKind.Team)
+            if (e.Kind == TeamsEntryItemKind.Channel)
                 return $"channel|{e.TeamName}";
             return $"chat|{e.UserName}";
         }
@@ -100,7 +100,7 @@ namespace Dashboard.Modules
                 target.ItemType = " Channel";          
                 target.CategoryLabel = dto.ChannelName;
             }
-            else if (dto.Kind == TeamsEntryActiveItemKind.User)
+            else if (dto.Kind == TeamsEntryActiveItemKind.ChatOneToOne)
             {
                 target.SecondaryText = "chat";
                 target.ItemType = "Chat";
@@ -189,14 +189,14 @@ namespace Dashboard.Modules
 
 
         public bool IsInProgress(TeamsEntryItem dto) =>
-            dto.Status == TeamsEntryItemsStatus.In_progress;
+            dto.Status == TeamsEntryItemsStatus.Syncing;
         /// <summary>
         /// Changes the record in place by setting its status to Error. An existing remark is kept,
         /// and only a blank one gets the crash text.
         /// </summary>
         public void MarkFailedOnCrash(TeamsEntryItem dto)
         {
-            dto.Status = TeamsEntryItemsStatus.Error;
+            dto.Status = TeamsEntryItemsStatus.Failed;
             if (string.IsNullOrWhiteSpace(dto.Remark))
                 dto.Remark = "Job crashed during backup";
         }

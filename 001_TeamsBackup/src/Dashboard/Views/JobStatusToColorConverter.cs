@@ -30,17 +30,17 @@ namespace Dashboard.Views
             // brushes, and Progress has its own.
             switch (status)
             {
-                case JobExecutionStateEnum.Complete:
+                case JobExecutionStateEnum.Completed:
                     return new SolidColorBrush(Color.FromRgb(22, 163, 74));
-                case JobExecutionStateEnum.Pause:
+                case JobExecutionStateEnum.Paused:
                     return new SolidColorBrush(Color.FromRgb(217, 119, 6));
-                case JobExecutionStateEnum.Stop:
+                case JobExecutionStateEnum.Stopped:
                     return new SolidColorBrush(Color.FromRgb(220, 38, 38));
-                case JobExecutionStateEnum.ForceComplete:
+                case JobExecutionStateEnum.killed:
                     return new SolidColorBrush(Color.FromRgb(22, 163, 74));
                 case JobExecutionStateEnum.Ready:
                     return new SolidColorBrush(Color.FromRgb(100, 116, 139));
-                case JobExecutionStateEnum.Progress:
+                case JobExecutionStateEnum.Active:
                     return new SolidColorBrush(Color.FromRgb(69, 71, 169));
                 default:
                     return new SolidColorBrush(Color.FromRgb(100, 116, 139));

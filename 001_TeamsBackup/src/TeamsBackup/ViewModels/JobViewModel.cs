@@ -239,7 +239,7 @@ namespace TeamsBackup.ViewModels
                     JobId = jobId,
                     Name = migrationJob.Name,
                     JobsLabel = $"Job #{JobListItem.ShortId(jobId)}",
-                    Status = JobExecutionStateEnum.Processing,
+                    Status = JobExecutionStateEnum.Active,
                     LastRun = null,
                     ScheduledTime = Context.ScheduleData.ToDisplayString()
                 });
