@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using LocalOprations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -17,7 +18,7 @@ namespace AldeNor
 {
     public abstract class BaseBackupService
     {
-        protected const string BaseUrlV1 = "https://graph.microsoft.com/v1.0";
+        protected static readonly string BaseUrlV1 = ServiceEndpoints.GraphV1;
 
         protected readonly TokkenHandler _tokkenHandler;
         protected readonly RestClient _client = new RestClient();

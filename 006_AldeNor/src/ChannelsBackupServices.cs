@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using CommonApi;
 using LocalOprations;
 using Newtonsoft.Json;
@@ -17,7 +18,7 @@ namespace AldeNor
         public List<TeamSummary> ListJoinedTeams(string userId)
         {
             var teams = new List<TeamSummary>();
-            string url = $"https://graph.microsoft.com/v1.0/users/{userId}/joinedTeams?$select=id,displayName";
+            string url = $"{ServiceEndpoints.GraphV1}/users/{userId}/joinedTeams?$select=id,displayName";
 
             while (!string.IsNullOrEmpty(url))
             {
@@ -50,7 +51,7 @@ namespace AldeNor
 
             // Only groups provisioned as a Team are returned; other groups in the organisation are
             // excluded by the filter.
-            string url = "https://graph.microsoft.com/v1.0/groups?$filter=resourceProvisioningOptions/Any(x:x eq 'Team')&$select=id,displayName";
+            string url = ServiceEndpoints.GraphV1 + "/groups?$filter=resourceProvisioningOptions/Any(x:x eq 'Team')&$select=id,displayName";
 
             while (!string.IsNullOrEmpty(url))
             {
@@ -89,7 +90,7 @@ namespace AldeNor
         public List<ChannelSummary> ListChannels(string teamId)
         {
             var channels = new List<ChannelSummary>();
-            string url = $"https://graph.microsoft.com/v1.0/teams/{teamId}/channels?$select=id,displayName";
+            string url = $"{ServiceEndpoints.GraphV1}/teams/{teamId}/channels?$select=id,displayName";
 
             while (!string.IsNullOrEmpty(url))
             {
@@ -120,7 +121,7 @@ namespace AldeNor
         {
             var allMessages = new List<BackupMessage>();
             // $top=50 sets only the page size; paging goes on until no nextLink is left.
-            string url = $"https://graph.microsoft.com/v1.0/teams/{teamId}/channels/{channelId}/messages?$top=50";
+            string url = $"{ServiceEndpoints.GraphV1}/teams/{teamId}/channels/{channelId}/messages?$top=50";
 
             while (!string.IsNullOrEmpty(url))
             {
@@ -159,7 +160,7 @@ namespace AldeNor
 
             // NOTE: if we are resuming from a delta link, use it exactly as given (no $top, $count etc.)
             string url = string.IsNullOrEmpty(initialDeltaUrl)
-                ? $"https://graph.microsoft.com/v1.0/teams/{teamId}/channels/{channelId}/messages/delta"
+                ? $"{ServiceEndpoints.GraphV1}/teams/{teamId}/channels/{channelId}/messages/delta"
                 : initialDeltaUrl;
 
             string newDeltaLink = null;
@@ -220,7 +221,7 @@ namespace AldeNor
         public List<BackupMessage> GetChannelMessageReplies(string teamId, string channelId, string messageId)
         {
             var allReplies = new List<BackupMessage>();
-            string url = $"https://graph.microsoft.com/v1.0/teams/{teamId}/channels/{channelId}/messages/{messageId}/replies?$top=50";
+            string url = $"{ServiceEndpoints.GraphV1}/teams/{teamId}/channels/{channelId}/messages/{messageId}/replies?$top=50";
 
             while (!string.IsNullOrEmpty(url))
             {
@@ -311,7 +312,7 @@ namespace AldeNor
         public List<BackupTab> GetChannelTabs(string teamId, string channelId)
         {
             var tabs = new List<BackupTab>();
-            string url = $"https://graph.microsoft.com/v1.0/teams/{teamId}/channels/{channelId}/tabs";
+            string url = $"{ServiceEndpoints.GraphV1}/teams/{teamId}/channels/{channelId}/tabs";
 
             while (!string.IsNullOrEmpty(url))
             {

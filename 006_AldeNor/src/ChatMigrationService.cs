@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,8 +15,8 @@ namespace AldeNor
     public class ChatMigrationService
     {
         private readonly string _accessToken;
-        private const string BaseUrlV1 = "https://graph.microsoft.com/v1.0";
-        private const string BaseUrlBeta = "https://graph.microsoft.com/beta";
+        private static readonly string BaseUrlV1 = ServiceEndpoints.GraphV1;
+        private static readonly string BaseUrlBeta = ServiceEndpoints.GraphBeta;
 
         private readonly RestClient _client;
         private readonly JsonSerializerOptions _jsonOptions = new JsonSerializerOptions
@@ -541,12 +542,12 @@ namespace AldeNor
                 {
                   "@odata.type": "#microsoft.graph.aadUserConversationMember",
                   "roles": ["owner"],
-                  "user@odata.bind": "https://graph.microsoft.com/v1.0/users('{{user1Id}}')"
+                  "user@odata.bind": "{{ServiceEndpoints.GraphV1}}/users('{{user1Id}}')"
                 },
                 {
                   "@odata.type": "#microsoft.graph.aadUserConversationMember",
                   "roles": ["owner"],
-                  "user@odata.bind": "https://graph.microsoft.com/v1.0/users('{{user2Id}}')"
+                  "user@odata.bind": "{{ServiceEndpoints.GraphV1}}/users('{{user2Id}}')"
                 }
               ]
             }

@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using CommonApi;
 using LocalOprations;
 using Newtonsoft.Json;
@@ -29,7 +30,7 @@ namespace AldeNor
         public List<ChatSummary> ListOneOnOneChats(string userId)
         {
             var results = new List<ChatSummary>();
-            string url = $"https://graph.microsoft.com/v1.0/users/{userId}/chats?$expand=members&$top=50";
+            string url = $"{ServiceEndpoints.GraphV1}/users/{userId}/chats?$expand=members&$top=50";
 
             while (!string.IsNullOrEmpty(url))
             {
@@ -80,7 +81,7 @@ namespace AldeNor
         public List<ChatSummary> ListOneOnOneAndGroupChats(string userId)
         {
             var results = new List<ChatSummary>();
-            string url = $"https://graph.microsoft.com/v1.0/users/{userId}/chats?$expand=members&$top=50";
+            string url = $"{ServiceEndpoints.GraphV1}/users/{userId}/chats?$expand=members&$top=50";
 
             while (!string.IsNullOrEmpty(url))
             {
@@ -126,7 +127,7 @@ namespace AldeNor
         public List<BackupMessage> GetMessages(string chatId, DateTime? fromDate = null, DateTime? toDate = null, DateTime? syncDate = null)
         {
             var results = new List<BackupMessage>();
-            string url = $"https://graph.microsoft.com/v1.0/chats/{chatId}/messages?$top=50";
+            string url = $"{ServiceEndpoints.GraphV1}/chats/{chatId}/messages?$top=50";
 
             if (syncDate.HasValue)
             {
@@ -176,7 +177,7 @@ namespace AldeNor
         public List<BackupTab> GetChatTabs(string chatId)
         {
             var results = new List<BackupTab>();
-            string url = $"https://graph.microsoft.com/v1.0/chats/{chatId}/tabs";
+            string url = $"{ServiceEndpoints.GraphV1}/chats/{chatId}/tabs";
 
             while (!string.IsNullOrEmpty(url))
             {

@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using LocalOprations;
 using System;
 using System.Net.Http;
@@ -75,7 +76,7 @@ namespace AldeNor
 
             try
             {
-                var response = _httpClient.GetAsync("https://clients3.google.com/generate_204")
+                var response = _httpClient.GetAsync(ServiceEndpoints.ConnectivityCheck)
                                           .GetAwaiter().GetResult();
                 // Only a 204 reply counts as online. A captive portal that answers with a page or
                 // a redirect reads as offline.

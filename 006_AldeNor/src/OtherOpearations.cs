@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using CommonApi;
 using LocalOprations;
 using Newtonsoft.Json;
@@ -21,7 +22,7 @@ namespace AldeNor
             string DomainID = "";
             try
             {
-                RestClient objClient = new RestClient("https://graph.microsoft.com");
+                RestClient objClient = new RestClient(ServiceEndpoints.GraphRoot);
                 RestRequest objRequest = new RestRequest("/v1.0/domains", Method.Get);
 
                 objRequest.AddHeader("Authorization", "Bearer " + Token);

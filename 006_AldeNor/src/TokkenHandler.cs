@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using CommonApi;
 using RestSharp;
 using System;
@@ -47,7 +48,7 @@ namespace AldeNor
 
                 string scopes = "https://graph.microsoft.com/.default";
 
-                var objClient = new RestClient($"https://login.microsoftonline.com/{m_StrTenantID}/oauth2/v2.0/token");
+                var objClient = new RestClient($"{ServiceEndpoints.LoginRoot}/{m_StrTenantID}/oauth2/v2.0/token");
 
                 RestRequest objRequest = new RestRequest("", Method.Post);
 

@@ -1,3 +1,4 @@
+using ApplicationConfig;
 using CommonApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -40,7 +41,7 @@ namespace AldeNor
         {
             m_objLogger = logger;
         }
-        private readonly string _baseUrl = "https://graph.microsoft.com/v1.0";
+        private readonly string _baseUrl = ServiceEndpoints.GraphV1;
 
         /// <summary>
         /// Returns the new user's Graph id; every failure, including a failed response, is rethrown
@@ -98,7 +99,7 @@ namespace AldeNor
 
             try
             {
-                var client = new RestClient("https://graph.microsoft.com/v1.0");
+                var client = new RestClient(ServiceEndpoints.GraphV1);
 
                 string nextLink = "/users";
 
@@ -164,7 +165,7 @@ namespace AldeNor
                     {
                         // The nextLink is absolute; stripping the base makes it relative to the
                         // client's base URL so paging stays on the same host and version.
-                        nextLink = odataNextLink.Replace("https://graph.microsoft.com/v1.0", "");
+                        nextLink = odataNextLink.Replace(ServiceEndpoints.GraphV1, "");
                     }
                     else
                     {
