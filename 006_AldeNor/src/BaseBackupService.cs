@@ -18,7 +18,7 @@ namespace AldeNor
 {
     public abstract class BaseBackupService
     {
-        protected static readonly string BaseUrlV1 = ServiceEndpoints.GraphV1;
+        protected static string BaseUrlV1 => ServiceEndpoints.GraphV1;
 
         protected readonly TokkenHandler _tokkenHandler;
         protected readonly RestClient _client = new RestClient();

@@ -15,8 +15,8 @@ namespace AldeNor
     public class ChatMigrationService
     {
         private readonly string _accessToken;
-        private static readonly string BaseUrlV1 = ServiceEndpoints.GraphV1;
-        private static readonly string BaseUrlBeta = ServiceEndpoints.GraphBeta;
+        private static string BaseUrlV1 => ServiceEndpoints.GraphV1;
+        private static string BaseUrlBeta => ServiceEndpoints.GraphBeta;
 
         private readonly RestClient _client;
         private readonly JsonSerializerOptions _jsonOptions = new JsonSerializerOptions

@@ -44,7 +44,7 @@ namespace GraphStub
                 {
                     HttpListenerContext ctx;
                     try { ctx = _listener.GetContext(); } catch { return; }
-                    Task.Run(() => Handle(ctx));
+                    Task.Run(() => { try { Handle(ctx); } catch (Exception e) { Console.WriteLine(e); } });
                 }
             }) { IsBackground = true }.Start();
         }

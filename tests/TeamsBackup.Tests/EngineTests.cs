@@ -1,20 +1,199 @@
 using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using ApplicationConfig;
+using CommonApi;
+using GraphStub;
 using LocalOprations;
 using Xunit;
 
 namespace TeamsBackup.Tests
 {
-    public class EngineTests
+    /// <summary>
+    /// Runs the engine as it is started, against the Graph stand-in hosted in this process on a
+    /// copy of its tenant data file.
+    /// </summary>
+    public class EngineTests : IDisposable
     {
+        private readonly string _dir = Directory.CreateTempSubdirectory("engine").FullName;
+        private readonly string _dataFile;
+        private readonly GraphStubServer _stub;
+        private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
+        private readonly string _jobId = Guid.NewGuid().ToString();
+
+        public EngineTests()
+        {
+            _dataFile = Path.Combine(_dir, "tenant.json");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "tenant.json"), _dataFile);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _stub = new GraphStubServer(_dataFile, port);
+            _stub.RequestServed += (method, path) => _requests.Enqueue(path);
+            _stub.Start();
+            Environment.SetEnvironmentVariable(ServiceEndpoints.RootVariable, _stub.Root);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(ServiceEndpoints.RootVariable, null);
+            _stub.Dispose();
+        }
+
+        private string Output => Path.Combine(_dir, "out") + Path.DirectorySeparatorChar;
+
+        private string WriteJob(string secret = "contoso-backup-secret", bool withTeams = true, string usersJson = null)
+        {
+            var job = new JsonObject
+            {
+                ["Id"] = _jobId,
+                ["Name"] = "Test job",
+                ["DestinationPath"] = Output,
+                ["SourceCredential"] = new JsonObject
+                {
+                    ["TenantId"] = DpapiEncryption.Encrypt("contoso-tenant-id"),
+                    ["ClientId"] = DpapiEncryption.Encrypt("contoso-backup-app"),
+                    ["ClientSecret"] = DpapiEncryption.Encrypt(secret),
+                    ["Domain"] = "contoso.example"
+                },
+                ["TeamsSelected"] = JsonNode.Parse(withTeams ? @"[
+                    { ""TeamId"": ""t-sales"", ""TeamDisplayName"": ""Sales"", ""Channels"": [
+                        { ""ChannelId"": ""c-sales-general"", ""ChannelDisplayName"": ""General"" },
+                        { ""ChannelId"": ""c-sales-leads"", ""ChannelDisplayName"": ""Leads"" } ] },
+                    { ""TeamId"": ""t-marketing"", ""TeamDisplayName"": ""Marketing"", ""Channels"": [
+                        { ""ChannelId"": ""c-marketing-general"", ""ChannelDisplayName"": ""General"" } ] } ]" : "[]"),
+                ["UsersSelected"] = JsonNode.Parse(usersJson ?? @"[
+                    { ""UserId"": ""u-adele"", ""Name"": ""Adele Vance"", ""Email"": ""adele@contoso.example"" },
+                    { ""UserId"": ""u-bob"", ""Name"": ""Bob Stone"", ""Email"": ""bob@contoso.example"" } ]"),
+                ["FilterOptions"] = new JsonObject { ["Mode"] = (int)BackupMode.Incremental }
+            };
+            string file = Path.Combine(_dir, "job.json");
+            File.WriteAllText(file, job.ToJsonString());
+            // What the desktop program records when it creates the job.
+            var model = System.Text.Json.JsonSerializer.Deserialize<JobModel>(job.ToJsonString());
+            new TeamsBackupProgressWriter(_jobId).SeedInitial(model.TeamsSelected.Select(t => (t.TeamDisplayName, t.TeamsOwerEmail)),
+                model.UsersSelected.Select(u => (u.Name, u.Email)), "contoso.example", Output);
+            new JsonWriter<JobStateStore>(PathHelper.GetJobStatusMetaDataPath()).Update(s =>
+                s.ListOfJobs.Add(new JobListItem { JobId = _jobId, Name = "Test job", Status = JobExecutionStateEnum.Active }));
+            return file;
+        }
+
+        private void RunEngine(string jobFile) =>
+            TeamsBackupTool.Program.Main(new[] { "--jobId", _jobId, "--file", jobFile });
+
+        private SessionInfo LastSession() => new XmlSessionService(_jobId).GetAllSessions().Last();
+
+        private TeamsEntryItem Entry(TeamsEntryItemKind kind, Func<TeamsEntryItem, bool> match) =>
+            new JsonWriter<GenericProgressReport<TeamsEntryItem>>(TeamDashboardPathHelper.GetProgressFilePath(_jobId))
+                .Read().Files.Single(f => f.Kind == kind && match(f));
+
+        private string Read(params string[] parts) => File.ReadAllText(Path.Combine(new[] { Output }.Concat(parts).ToArray()));
+
+        [Fact]
+        public void BackupJobWritesChannelsChatsAttachmentsReportsAndSession()
+        {
+            RunEngine(WriteJob());
+
+            string general = Read("Teams", "Sales", "General", "General.html");
+            Assert.Contains("Welcome to the sales channel", general);
+            Assert.Contains("Great work everyone.", general); // on the second delta page
+            Assert.Contains("2 replies", general);
+            Assert.Contains(Path.Combine(Path.GetFullPath(Output), "Resources", "plan.txt"), general);
+            Assert.Contains("Two new leads", Read("Teams", "Sales", "Leads", "Leads.html"));
+            Assert.Contains("Campaign draft", Read("Teams", "Marketing", "General", "General.html"));
+            Assert.Contains("Here are my notes", Read("Users-Chat", "adele@contoso.example", "bob@contoso.example", "ChatAdele Vance_Bob Stone.html"));
+            string group = Read("Users-Chat", "bob@contoso.example", "Groups", "Launch crew", "Group_Launch crew.html");
+            Assert.Contains("Adele Vance added Bob Stone, Carol Diaz to the chat", group);
+            Assert.Contains("https://contoso.example/tabs/board", group);
+            Assert.Equal("Quarter plan: grow the northern region.", Read("Resources", "plan.txt"));
+            Assert.Equal(2, JsonNode.Parse(Read("Resources", "manifest.json")).AsObject().Count);
+            Assert.Contains("\"m1r1\"", Read("MessageCache", "c-sales-general_messages.json"));
+
+            Assert.Equal("Completed", LastSession().Status);
+            Assert.Equal(TeamsEntryItemsStatus.Success, Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").Status);
+            Assert.Equal("2", Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").NumOfSuccess);
+            Assert.Equal(TeamsEntryItemsStatus.Success, Entry(TeamsEntryItemKind.Chat, e => e.emailOwner == "bob@contoso.example").Status);
+            Assert.Equal(JobExecutionStateEnum.Completed,
+                new JsonWriter<JobExecutionStateModel>(PathHelper.GetExecutionStateFilePath(_jobId)).Read().Status);
+            var metadata = new JsonWriter<JobStateStore>(PathHelper.GetJobStatusMetaDataPath()).Read().ListOfJobs.Single(j => j.JobId == _jobId);
+            Assert.Equal(JobExecutionStateEnum.Completed, metadata.Status);
+            Assert.NotNull(metadata.LastRun);
+
+            string sessionId = LastSession().SessionId;
+            Assert.All(new GenericMappingFileStore<UserMapping>(PathHelper.GetUsersMappingFilePath(_jobId, sessionId)).Load(),
+                u => Assert.Equal("Completed", u.Status));
+            Assert.All(new GenericMappingFileStore<TeamsMapping>(PathHelper.GetTeamsMappingFilePath(_jobId, sessionId)).Load(),
+                t => Assert.Equal("Completed", t.Status));
+            var history = new MigrationHistoryService(_jobId, sessionId);
+            Assert.Equal(new[] { "General", "Leads" }, history.GetTeamReport("t-sales").Select(r => r.ChannelName));
+            Assert.Equal(3, history.GetUserReport("u-adele").Single(r => r.DisplayName == "Launch crew").MessageCount);
+        }
+
+        [Fact]
+        public void SecondRunFetchesOnlyChangesAndKeepsEarlierMessages()
+        {
+            string jobFile = WriteJob();
+            RunEngine(jobFile);
+            var data = JsonNode.Parse(File.ReadAllText(_dataFile));
+            data["teams"][0]["channels"][1]["messages"].AsArray().Add(JsonNode.Parse(
+                @"{ ""id"": ""m9"", ""createdDateTime"": ""2026-12-01T08:00:00Z"", ""from"": { ""user"": { ""id"": ""u-adele"", ""displayName"": ""Adele Vance"" } }, ""body"": { ""contentType"": ""html"", ""content"": ""<p>A third lead.</p>"" } }"));
+            File.WriteAllText(_dataFile, data.ToJsonString());
+            while (_requests.TryDequeue(out _)) { }
+
+            RunEngine(jobFile);
+
+            string leads = Read("Teams", "Sales", "Leads", "Leads.html");
+            Assert.Contains("Two new leads", leads);
+            Assert.Contains("A third lead.", leads);
+            Assert.Contains(_requests, r => r.Contains("c-sales-leads/messages/delta?") && r.Contains("deltatoken="));
+            Assert.Contains(_requests, r => r.Contains("chats/chat-adele-bob/messages") && r.Contains("filter"));
+            Assert.Equal(2, new XmlSessionService(_jobId).GetAllSessions().Count);
+        }
+
+        [Fact]
+        public void StopThroughExecutionStateFileEndsAsTheLicenceBranchSays()
+        {
+            _stub.RequestServed += (method, path) =>
+            {
+                if (path.Contains("/messages/delta"))
+                    new JsonWriter<JobExecutionStateModel>(PathHelper.GetExecutionStateFilePath(_jobId))
+                        .Write(new JobExecutionStateModel { JobId = _jobId, Status = JobExecutionStateEnum.Stopped });
+            };
+
+            RunEngine(WriteJob());
+
+            Assert.Equal(TeamsEntryItemsStatus.Stopped, Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").Status);
+            Assert.DoesNotContain(_requests, r => r.Contains("t-marketing"));
+            Assert.DoesNotContain(_requests, r => r.Contains("/chats"));
+            // The licence stand-in never answers licensed, so a stopped run ends as unlicensed.
+            Assert.Equal("Failed", LastSession().Status);
+            Assert.Equal("Do Not Have License", LastSession().Remark);
+        }
+
+        [Fact]
+        public void WrongClientSecretFailsTheUserWithTheReason()
+        {
+            RunEngine(WriteJob(secret: "wrong-secret", withTeams: false,
+                usersJson: @"[ { ""UserId"": ""u-adele"", ""Name"": ""Adele Vance"", ""Email"": ""adele@contoso.example"" } ]"));
+
+            var adele = Entry(TeamsEntryItemKind.Chat, e => e.emailOwner == "adele@contoso.example");
+            Assert.Equal(TeamsEntryItemsStatus.Failed, adele.Status);
+            Assert.Contains("Unauthorized", adele.Remark);
+            Assert.False(Directory.Exists(Path.Combine(Output, "MessageCache")) &&
+                Directory.EnumerateFiles(Path.Combine(Output, "MessageCache")).Any());
+        }
+
         [Fact]
         public void MissingJobFileEndsSessionAsFailedWithReason()
         {
-            string jobId = Guid.NewGuid().ToString();
+            RunEngine("missing.json");
 
-            TeamsBackupTool.Program.Main(new[] { "--jobId", jobId, "--file", "missing.json" });
-
-            var session = new XmlSessionService(jobId).GetAllSessions().Single();
+            var session = new XmlSessionService(_jobId).GetAllSessions().Single();
             Assert.Equal("Failed", session.Status);
             Assert.Equal("Invalid or missing job file", session.Remark);
             Assert.NotNull(session.EndTime);
