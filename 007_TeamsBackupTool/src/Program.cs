@@ -144,7 +144,7 @@ namespace TeamsBackupTool
                         {
                             // ToolVersion.Unknown and ToolVersion.Expire end the session as
                             // Failed; any other licence value while stopped is treated as a user
-                            // stop and sets the job metadata to Aborted.
+                            // stop and sets the job metadata to Stopped.
                             if (m_licStatus == ToolVersion.Unknown)
                             {
                                 EndSession(sessionService, sessionId, loggerDEL, "Failed", "Do Not Have License");

@@ -66,8 +66,8 @@ namespace Dashboard.Modules
             target.TotalCount = dto.TotalChats;
             target.SuccessCount = dto.NumOfSuccess;
             target.FailedCount = dto.NumOfFailed;
-            target.Status = dto.Status;
-            target.StatusDisplay = ParseStatus(dto.Status);
+            target.Status = Enum.Parse<DashboardItemsStatus>(dto.Status.ToString());
+            target.StatusDisplay = ParseStatus(target.Status);
             target.Remark = dto.Remark;
         }
 

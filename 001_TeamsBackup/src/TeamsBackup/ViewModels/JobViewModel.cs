@@ -230,7 +230,7 @@ namespace TeamsBackup.ViewModels
 
             _taskService.CreateMigrationTask(jobId, jobFilePath, Context);
 
-            // The new entry starts as Processing with no last run, and its label uses the short
+            // The new entry starts as Active with no last run, and its label uses the short
             // form of the id.
             _store.Update(state =>
             {
@@ -261,7 +261,7 @@ namespace TeamsBackup.ViewModels
 
                 // Jobs in other modes are left to the schedule registered with the task service
                 // above.
-                if (Context.ScheduleData.Mode == ScheduleModeEnum.Immediate)
+                if (Context.ScheduleData.Mode == Scheduler.Models.ScheduleModel.ExecutionMode.Immediate)
                     _taskService.RunMigrationTask(jobId);
             }
         }

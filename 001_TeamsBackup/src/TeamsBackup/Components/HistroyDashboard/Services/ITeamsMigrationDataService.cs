@@ -78,3 +78,13 @@ public class UserReportData
 {
     public List<ChatPartnerBackupInfo> Partners { get; set; } = new List<ChatPartnerBackupInfo>();
 }
+
+public interface ITeamsMigrationDataService
+{
+    List<TeamSessionInfo> GetTeamsForSession(string jobId, string sessionId);
+    TeamReportData GetReportForTeam(string jobId, string sessionId, string teamId);
+    List<UserSessionInfo> GetUsersForSession(string jobId, string sessionId);
+    UserReportData GetReportForUser(string jobId, string sessionId, string userId);
+    void MarkTeamAsFailed(string jobId, string sessionId, string teamId, string remark);
+    void MarkUserAsFailed(string jobId, string sessionId, string userId, string remark);
+}
