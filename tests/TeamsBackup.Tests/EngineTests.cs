@@ -56,8 +56,8 @@ namespace TeamsBackup.Tests
                 ["DestinationPath"] = Output,
                 ["SourceCredential"] = new JsonObject
                 {
-                    ["TenantId"] = DpapiEncryption.Encrypt("contoso-tenant-id"),
-                    ["ClientId"] = DpapiEncryption.Encrypt("contoso-backup-app"),
+                    ["TenantId"] = DpapiEncryption.Encrypt("6f1c2a4e-0b7d-4c5e-9a31-2d8e5f7b9c10"),
+                    ["ClientId"] = DpapiEncryption.Encrypt("3b9e7d21-5c4a-4f86-8e02-7a1d6c3f4b95"),
                     ["ClientSecret"] = DpapiEncryption.Encrypt(secret),
                     ["Domain"] = "contoso.example"
                 },
