@@ -5,10 +5,13 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using AldeNor;
 using ApplicationConfig;
 using CommonApi;
 using GraphStub;
 using LocalOprations;
+using RestSharp;
+using TeamsBackup.Components.HistroyDashboard.Services;
 using Xunit;
 
 namespace TeamsBackup.Tests
@@ -124,14 +127,15 @@ namespace TeamsBackup.Tests
             Assert.Equal(JobExecutionStateEnum.Completed, metadata.Status);
             Assert.NotNull(metadata.LastRun);
 
+            // The history pages read what the engine wrote through the desktop program's data service.
             string sessionId = LastSession().SessionId;
-            Assert.All(new GenericMappingFileStore<UserMapping>(PathHelper.GetUsersMappingFilePath(_jobId, sessionId)).Load(),
-                u => Assert.Equal("Completed", u.Status));
-            Assert.All(new GenericMappingFileStore<TeamsMapping>(PathHelper.GetTeamsMappingFilePath(_jobId, sessionId)).Load(),
-                t => Assert.Equal("Completed", t.Status));
-            var history = new MigrationHistoryService(_jobId, sessionId);
-            Assert.Equal(new[] { "General", "Leads" }, history.GetTeamReport("t-sales").Select(r => r.ChannelName));
-            Assert.Equal(3, history.GetUserReport("u-adele").Single(r => r.DisplayName == "Launch crew").MessageCount);
+            var data = new TeamsMigrationDataService();
+            Assert.Equal(new[] { "Completed", "Completed" }, data.GetUsersForSession(_jobId, sessionId).Select(u => u.Status));
+            Assert.Equal(new[] { "Completed", "Completed" }, data.GetTeamsForSession(_jobId, sessionId).Select(t => t.Status));
+            Assert.Equal(new[] { "General", "Leads" }, data.GetReportForTeam(_jobId, sessionId, "t-sales").Channels.Select(r => r.ChannelName));
+            Assert.Equal(3, data.GetReportForUser(_jobId, sessionId, "u-adele").Partners.Single(r => r.DisplayName == "Launch crew").MessageCount);
+            data.MarkUserAsFailed(_jobId, sessionId, "u-bob", "Job crashed during backup");
+            Assert.Equal(new[] { "Completed", "Failed" }, data.GetUsersForSession(_jobId, sessionId).Select(u => u.Status));
         }
 
         [Fact]
@@ -197,6 +201,40 @@ namespace TeamsBackup.Tests
             Assert.Equal("Failed", session.Status);
             Assert.Equal("Invalid or missing job file", session.Remark);
             Assert.NotNull(session.EndTime);
+        }
+
+        // Failed calls wait for the connectivity probe, which the stand-in answers.
+        [Fact]
+        public void GraphCallsRetryTransientFailuresAndGiveUpOnTheRest()
+        {
+            RestResponse Reply(HttpStatusCode code) => new RestResponse
+            {
+                StatusCode = code, IsSuccessStatusCode = code == HttpStatusCode.OK, ResponseStatus = ResponseStatus.Completed,
+                Content = @"{ ""error"": { ""message"": ""x"" } }"
+            };
+            string error = null;
+            int calls = 0;
+            RestResponse Run(Func<int, RestResponse> answer)
+            {
+                calls = 0;
+                return RetryHelper.ExecuteWithRetry(() => answer(++calls), ref error, null, defaultDelayMs: 1);
+            }
+
+            Assert.True(Run(n => Reply(n == 1 ? HttpStatusCode.ServiceUnavailable : HttpStatusCode.OK)).IsSuccessful);
+            Assert.Equal((2, (string)null), (calls, error));
+            Assert.Equal(HttpStatusCode.Conflict, Run(n => Reply(HttpStatusCode.Conflict)).StatusCode);
+            Assert.Equal((1, "Conflict"), (calls, error));
+            Run(n => Reply(HttpStatusCode.Unauthorized));
+            Assert.Equal((2, "Unauthorized: Token could not be refreshed."), (calls, error));
+            Assert.NotNull(Run(n => throw new IOException("reset")));
+            Assert.Equal(3, calls);
+            Assert.EndsWith("Max retries reached.", error);
+
+            calls = 0;
+            RetryHelper.ExecuteDownloadWithRetry(() => { if (++calls == 1) throw new IOException("reset"); }, null, null, ref error, defaultDelayMs: 1);
+            Assert.Equal((2, (string)null), (calls, error));
+            Assert.Throws<InvalidOperationException>(() =>
+                RetryHelper.ExecuteDownloadWithRetry(() => throw new IOException("reset"), null, null, ref error, defaultDelayMs: 1));
         }
     }
 }
