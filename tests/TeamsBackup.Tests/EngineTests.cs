@@ -8,10 +8,16 @@ using System.Text.Json.Nodes;
 using AldeNor;
 using ApplicationConfig;
 using CommonApi;
+using Dashboard.Common;
+using Dashboard.Model;
+using Dashboard.Modules;
 using GraphStub;
 using LocalOprations;
 using RestSharp;
 using TeamsBackup.Components.HistroyDashboard.Services;
+using TeamsBackup.Components.O365Cread.Model;
+using TeamsBackup.Components.O365Cread.Services;
+using TeamsBackup.GraphServices;
 using Xunit;
 
 namespace TeamsBackup.Tests
@@ -50,6 +56,8 @@ namespace TeamsBackup.Tests
 
         private string Output => Path.Combine(_dir, "out") + Path.DirectorySeparatorChar;
 
+        private const string TenantId = "6f1c2a4e-0b7d-4c5e-9a31-2d8e5f7b9c10", ClientId = "3b9e7d21-5c4a-4f86-8e02-7a1d6c3f4b95";
+
         private string WriteJob(string secret = "contoso-backup-secret", bool withTeams = true, string usersJson = null)
         {
             var job = new JsonObject
@@ -59,8 +67,8 @@ namespace TeamsBackup.Tests
                 ["DestinationPath"] = Output,
                 ["SourceCredential"] = new JsonObject
                 {
-                    ["TenantId"] = DpapiEncryption.Encrypt("6f1c2a4e-0b7d-4c5e-9a31-2d8e5f7b9c10"),
-                    ["ClientId"] = DpapiEncryption.Encrypt("3b9e7d21-5c4a-4f86-8e02-7a1d6c3f4b95"),
+                    ["TenantId"] = DpapiEncryption.Encrypt(TenantId),
+                    ["ClientId"] = DpapiEncryption.Encrypt(ClientId),
                     ["ClientSecret"] = DpapiEncryption.Encrypt(secret),
                     ["Domain"] = "contoso.example"
                 },
@@ -121,6 +129,10 @@ namespace TeamsBackup.Tests
             Assert.Equal(TeamsEntryItemsStatus.Success, Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").Status);
             Assert.Equal("2", Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").NumOfSuccess);
             Assert.Equal(TeamsEntryItemsStatus.Success, Entry(TeamsEntryItemKind.Chat, e => e.emailOwner == "bob@contoso.example").Status);
+            // The job list's dashboard shows those records through its module.
+            var row = new DashboardRowViewModel();
+            new TeamsBackupModule().MapFile(Entry(TeamsEntryItemKind.Chat, e => e.emailOwner == "bob@contoso.example"), row);
+            Assert.Equal(("User : bob@contoso.example", DashboardItemsStatus.Success, "Complete"), (row.SecondaryText, row.Status, row.StatusDisplay));
             Assert.Equal(JobExecutionStateEnum.Completed,
                 new JsonWriter<JobExecutionStateModel>(PathHelper.GetExecutionStateFilePath(_jobId)).Read().Status);
             var metadata = new JsonWriter<JobStateStore>(PathHelper.GetJobStatusMetaDataPath()).Read().ListOfJobs.Single(j => j.JobId == _jobId);
@@ -201,6 +213,23 @@ namespace TeamsBackup.Tests
             Assert.Equal("Failed", session.Status);
             Assert.Equal("Invalid or missing job file", session.Remark);
             Assert.NotNull(session.EndTime);
+        }
+
+        [Fact]
+        public void ConnectingChecksTheIdsSignsInAndListsTeamsAndUsersForTheWizard()
+        {
+            var connector = new Office365Connector();
+            var badTenant = new Office365CredentialModel { TenantId = "contoso", ClientId = ClientId, ClientSecret = "contoso-backup-secret" };
+            Assert.Equal("Invaild Tanent Id", connector.ConnectAsync(badTenant).Result.Error);
+            Assert.Equal("Invaild Tanent Id", badTenant.Invaild);
+            Assert.False(connector.ConnectAsync(new Office365CredentialModel { TenantId = TenantId, ClientId = ClientId, ClientSecret = "wrong" }).Result.Success);
+
+            var result = connector.ConnectAsync(new Office365CredentialModel { TenantId = TenantId, ClientId = ClientId, ClientSecret = "contoso-backup-secret" }).Result;
+            Assert.True(result.Success);
+            Assert.Equal("contoso.example", result.DomainName);
+            var teams = new TeamsChannelService(TenantId, ClientId, "contoso-backup-secret").FetchTeamWithChannels();
+            Assert.Equal(new[] { "General", "Leads" }, teams.Single(t => t.TeamId == "t-sales").Channels.Select(c => c.ChannelDisplayName));
+            Assert.Contains(new UserServices(result.AccessToken).FetchUsers(), u => u.UserId == "u-adele" && u.Email == "adele@contoso.example");
         }
 
         // Failed calls wait for the connectivity probe, which the stand-in answers.
