@@ -56,9 +56,10 @@ namespace TeamsBackup.Tests
 
         private string Output => Path.Combine(_dir, "out") + Path.DirectorySeparatorChar;
 
-        private const string TenantId = "6f1c2a4e-0b7d-4c5e-9a31-2d8e5f7b9c10", ClientId = "3b9e7d21-5c4a-4f86-8e02-7a1d6c3f4b95";
+        private const string TenantId = "6f1c2a4e-0b7d-4c5e-9a31-2d8e5f7b9c10", ClientId = "3b9e7d21-5c4a-4f86-8e02-7a1d6c3f4b95",
+            Secret = "contoso-backup-secret";
 
-        private string WriteJob(string secret = "contoso-backup-secret", bool withTeams = true, string usersJson = null)
+        private string WriteJob(string secret = Secret, bool withTeams = true, string usersJson = null)
         {
             var job = new JsonObject
             {
@@ -128,10 +129,11 @@ namespace TeamsBackup.Tests
             Assert.Equal("Completed", LastSession().Status);
             Assert.Equal(TeamsEntryItemsStatus.Success, Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").Status);
             Assert.Equal("2", Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").NumOfSuccess);
-            Assert.Equal(TeamsEntryItemsStatus.Success, Entry(TeamsEntryItemKind.Chat, e => e.emailOwner == "bob@contoso.example").Status);
+            var bobChats = Entry(TeamsEntryItemKind.Chat, e => e.emailOwner == "bob@contoso.example");
+            Assert.Equal(TeamsEntryItemsStatus.Success, bobChats.Status);
             // The job list's dashboard shows those records through its module.
             var row = new DashboardRowViewModel();
-            new TeamsBackupModule().MapFile(Entry(TeamsEntryItemKind.Chat, e => e.emailOwner == "bob@contoso.example"), row);
+            new TeamsBackupModule().MapFile(bobChats, row);
             Assert.Equal(("User : bob@contoso.example", DashboardItemsStatus.Success, "Complete"), (row.SecondaryText, row.Status, row.StatusDisplay));
             Assert.Equal(JobExecutionStateEnum.Completed,
                 new JsonWriter<JobExecutionStateModel>(PathHelper.GetExecutionStateFilePath(_jobId)).Read().Status);
@@ -219,15 +221,15 @@ namespace TeamsBackup.Tests
         public void ConnectingChecksTheIdsSignsInAndListsTeamsAndUsersForTheWizard()
         {
             var connector = new Office365Connector();
-            var badTenant = new Office365CredentialModel { TenantId = "contoso", ClientId = ClientId, ClientSecret = "contoso-backup-secret" };
+            var badTenant = new Office365CredentialModel { TenantId = "contoso", ClientId = ClientId, ClientSecret = Secret };
             Assert.Equal("Invaild Tanent Id", connector.ConnectAsync(badTenant).Result.Error);
             Assert.Equal("Invaild Tanent Id", badTenant.Invaild);
             Assert.False(connector.ConnectAsync(new Office365CredentialModel { TenantId = TenantId, ClientId = ClientId, ClientSecret = "wrong" }).Result.Success);
 
-            var result = connector.ConnectAsync(new Office365CredentialModel { TenantId = TenantId, ClientId = ClientId, ClientSecret = "contoso-backup-secret" }).Result;
+            var result = connector.ConnectAsync(new Office365CredentialModel { TenantId = TenantId, ClientId = ClientId, ClientSecret = Secret }).Result;
             Assert.True(result.Success);
             Assert.Equal("contoso.example", result.DomainName);
-            var teams = new TeamsChannelService(TenantId, ClientId, "contoso-backup-secret").FetchTeamWithChannels();
+            var teams = new TeamsChannelService(TenantId, ClientId, Secret).FetchTeamWithChannels();
             Assert.Equal(new[] { "General", "Leads" }, teams.Single(t => t.TeamId == "t-sales").Channels.Select(c => c.ChannelDisplayName));
             Assert.Contains(new UserServices(result.AccessToken).FetchUsers(), u => u.UserId == "u-adele" && u.Email == "adele@contoso.example");
         }
