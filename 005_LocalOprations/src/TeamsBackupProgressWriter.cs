@@ -126,12 +126,10 @@ namespace LocalOprations
                 var entry = report.Files.FirstOrDefault(f => Matches(f, kind, name));
                 if (entry == null)
                 {
-                    // A new user entry stores name in UserName, while Matches() compares
-                    // emailOwner. Callers that pass the email for users should not expect this
-                    // entry to be matched again.
+                    // A new entry stores name where Matches() reads it, so later updates find it.
                     entry = new TeamsEntryItem { Kind = kind };
                     if (kind == TeamsEntryItemKind.Channel) entry.TeamName = name;
-                    else entry.UserName = name;
+                    else entry.emailOwner = name;
                     report.Files.Add(entry);
                 }
                 mutate(entry);

@@ -1,6 +1,7 @@
 // Stand-in for the maker's licensing client, whose licence server is not reachable here. It
-// behaves as a licence server that always refuses: no status is ever licensed and no activation
-// succeeds. Only the licence request file, a local step, is really written.
+// behaves as a licence server that always refuses: every status is Trial (unpaid, as the
+// program's own default state) and no activation succeeds. Only the licence request file, a local
+// step, is really written.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,9 +35,9 @@ namespace LicenseApi
             _toolName = toolName;
         }
 
-        public ToolVersion GetLicenceStatus(int moduleIndex) => ToolVersion.Unknown;
+        public ToolVersion GetLicenceStatus(int moduleIndex) => ToolVersion.Trial;
 
-        public ToolVersion GetLicenceStatus(License.LicensedJobFeature feature) => ToolVersion.Unknown;
+        public ToolVersion GetLicenceStatus(License.LicensedJobFeature feature) => ToolVersion.Trial;
 
         public bool ActivateLicenseByKey(string licenseKey, int moduleIndex, ref string result)
         {

@@ -174,7 +174,7 @@ namespace TeamsBackup.Tests
         }
 
         [Fact]
-        public void StopThroughExecutionStateFileEndsAsTheLicenceBranchSays()
+        public void StopThroughExecutionStateFileEndsAsAUserStop()
         {
             _stub.RequestServed += (method, path) =>
             {
@@ -188,9 +188,8 @@ namespace TeamsBackup.Tests
             Assert.Equal(TeamsEntryItemsStatus.Stopped, Entry(TeamsEntryItemKind.Channel, e => e.TeamName == "Sales").Status);
             Assert.DoesNotContain(_requests, r => r.Contains("t-marketing"));
             Assert.DoesNotContain(_requests, r => r.Contains("/chats"));
-            // The licence stand-in never answers licensed, so a stopped run ends as unlicensed.
-            Assert.Equal("Failed", LastSession().Status);
-            Assert.Equal("Do Not Have License", LastSession().Remark);
+            // The licence stand-in answers Trial, so a stopped run ends through the user-stop branch.
+            Assert.Equal(("Stopped", "Job is Stopped by User"), (LastSession().Status, LastSession().Remark));
         }
 
         [Fact]

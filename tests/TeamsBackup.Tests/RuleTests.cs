@@ -91,6 +91,20 @@ namespace TeamsBackup.Tests
         }
 
         [Fact]
+        public void ProgressRowsAreFoundAgainWithoutASeed()
+        {
+            var progress = new TeamsBackupProgressWriter(_jobId);
+            progress.MarkInProgress(TeamsEntryItemKind.Group, "Launch crew", "3");
+            progress.updateCount(TeamsEntryItemKind.Group, "Launch crew", 3, 0);
+            progress.MarkSuccess(TeamsEntryItemKind.Group, "Launch crew");
+            progress.MarkInProgress(TeamsEntryItemKind.Chat, "Launch crew", null);
+
+            var rows = new JsonWriter<GenericProgressReport<TeamsEntryItem>>(TeamDashboardPathHelper.GetProgressFilePath(_jobId)).Read().Files;
+            Assert.Equal(new[] { TeamsEntryItemKind.Group, TeamsEntryItemKind.Chat }, rows.Select(r => r.Kind));
+            Assert.Equal((TeamsEntryItemsStatus.Success, "3"), (rows[0].Status, rows[0].NumOfSuccess));
+        }
+
+        [Fact]
         public void SyncStateIsKeptOncePerJobTypeAndResource()
         {
             var repo = new JsonSyncStateRepository(_jobId);
