@@ -55,12 +55,7 @@ namespace AldeNor
                                 };
                             }
 
-                            var client = new RestClient(url);
-
-                           
-
-
-                            var request = new RestRequest();
+                            var request = new RestRequest(url);
 
                             request.Method = method;
 
@@ -71,7 +66,7 @@ namespace AldeNor
                                 request.AddStringBody(jsonBody, DataFormat.Json);
                             }
 
-                            return client.Execute(request);
+                            return _client.Execute(request);
 
                         }, ref error, m_logger , m_ctrl, maxRetries: 3 );
 
@@ -151,13 +146,13 @@ namespace AldeNor
                 content = "<span class=\"deleted-message\">This message was deleted</span>";
             }
 
-            DateTimeOffset? deletedTimestamp = isDeleted ? DateTimeOffset.Parse(deletedTok.ToString()) : (DateTimeOffset?)null;
+            DateTimeOffset? deletedTimestamp = isDeleted ? (DateTimeOffset)deletedTok : (DateTimeOffset?)null;
 
             // lastModifiedDateTime reflects edits, so a message can be re-fetched under its own
             // id on every incremental sync rather than only the first time it is seen.
             var lastModifiedTok = msg["lastModifiedDateTime"];
             DateTimeOffset? lastModifiedTimestamp = (lastModifiedTok != null && lastModifiedTok.Type != JTokenType.Null)
-                ? DateTimeOffset.Parse(lastModifiedTok.ToString())
+                ? (DateTimeOffset)lastModifiedTok
                 : (DateTimeOffset?)null;
 
             // Emoji tags carry the emoji character in their alt attribute; render that
@@ -297,7 +292,7 @@ namespace AldeNor
             {
                 MessageId = (msg["id"] != null) ? msg["id"].ToString() : null,
                 ReplyToId = (msg["replyToId"] != null) ? msg["replyToId"].ToString() : null,
-                CreatedDateTime = DateTimeOffset.Parse(msg["createdDateTime"].ToString()),
+                CreatedDateTime = (DateTimeOffset)msg["createdDateTime"],
                 LastModifiedDateTime = lastModifiedTimestamp,
                 DeletedDateTime = deletedTimestamp,
                 SenderDisplayName = (user != null && user["displayName"] != null) ? user["displayName"].ToString() : "System",

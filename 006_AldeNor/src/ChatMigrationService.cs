@@ -62,11 +62,10 @@ namespace AldeNor
                 foreach (var chat in payload.Value)
                 {
                     // Only one-on-one chats with an expanded member list are checked. The first
-                    // chat whose member emails contain otherUserEmail wins, and the match is case
-                    // sensitive because a default HashSet<string> is used.
+                    // chat whose member emails contain otherUserEmail wins, ignoring case.
                     if (chat.ChatType != "oneOnOne" || chat.Members == null) continue;
 
-                    var memberEmails = chat.Members.Select(m => m.Email).ToHashSet();
+                    var memberEmails = chat.Members.Select(m => m.Email).ToHashSet(StringComparer.OrdinalIgnoreCase);
                     if (memberEmails.Contains(otherUserEmail))
                         return chat.Id;
                 }
@@ -571,9 +570,8 @@ namespace AldeNor
             EnsureSuccess(resp, "get chat createdDateTime");
 
             var json = JObject.Parse(resp.Content!);
-            // An exception is thrown if the response has no createdDateTime, because the indexer
-            // returns null and ToString is then called on it.
-            return DateTimeOffset.Parse(json["createdDateTime"].ToString());
+            // An exception is thrown if the response has no createdDateTime.
+            return (DateTimeOffset)json["createdDateTime"];
         }
 
         public void StartMigration(string chatId, DateTimeOffset conversationCreationDateTime)

@@ -76,7 +76,7 @@ namespace AldeNor
         }
 
         /// <summary>
-        /// Follows the same paging, type rule and partner rule as ListOneOnOneChats.
+        /// Follows the same paging and partner rule as ListOneOnOneChats, and keeps group chats too.
         /// </summary>
         public List<ChatSummary> ListOneOnOneAndGroupChats(string userId)
         {
@@ -96,7 +96,7 @@ namespace AldeNor
                 foreach (var chat in chats)
                 {
                     string chatType = chat["chatType"]?.ToString();
-                    if (chatType != "oneOnOne") continue;
+                    if (chatType != "oneOnOne" && chatType != "group") continue;
 
                     var members = chat["members"] as JArray ?? new JArray();
                     var partner = members.FirstOrDefault(m =>

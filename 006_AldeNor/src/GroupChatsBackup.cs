@@ -73,9 +73,9 @@ namespace AldeNor
                 return summaries;
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return null;
+                throw new InvalidOperationException(ex.Message, ex);
             }
         }
 

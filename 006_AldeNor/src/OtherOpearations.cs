@@ -15,7 +15,7 @@ namespace AldeNor
         /// <summary>
         /// Returns the id of the tenant's default domain, or null when none is flagged default; any
         /// failure, including a failed call, ends in the caught exception and returns an empty or
-        /// null id.
+        /// null id with Error set.
         /// </summary>
         public string GetDomainName(string Token, ref string Error)
         {
@@ -43,7 +43,7 @@ namespace AldeNor
             }
             catch (Exception Excelp)
             {
-
+                if (string.IsNullOrEmpty(Error)) Error = Excelp.Message;
             }
             return DomainID;
         }

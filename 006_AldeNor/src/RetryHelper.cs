@@ -158,9 +158,10 @@ namespace AldeNor
                         return new RestResponse();
                     }
 
-                    // This parse runs before the status checks, so a non-JSON body throws into the
-                    // catch below and is retried as an exception.
-                    string vMessage = JObject.Parse(response.Content)["error"]?["message"]?.ToString();
+                    // An empty or non-JSON body leaves vMessage null, so the status checks below still decide.
+                    string vMessage = null;
+                    try { vMessage = JObject.Parse(response.Content ?? "")["error"]?["message"]?.ToString(); }
+                    catch (Newtonsoft.Json.JsonException) { }
                     error = $"Status: {response?.StatusCode}, Message: {vMessage ?? response?.ErrorMessage}";
                     logger?.WriteLog($"[Error] {error}");
 

@@ -62,7 +62,7 @@ namespace AldeNor
                 RestResponse objResponse = objClient.Execute(objRequest);
                 if (objResponse.IsSuccessful)
                 {
-                    JsonDocument doc = JsonDocument.Parse(objResponse.Content);
+                    using JsonDocument doc = JsonDocument.Parse(objResponse.Content);
 
                     m_Token = doc.RootElement.GetProperty("access_token").GetString();
 

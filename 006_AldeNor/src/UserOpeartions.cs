@@ -51,7 +51,7 @@ namespace AldeNor
         {
             try
             {
-                var client = new RestClient(_baseUrl);
+                using var client = new RestClient(_baseUrl);
                 var request = new RestRequest("/users", Method.Post);
 
                 request.AddHeader("Authorization", "Bearer " + accessToken);
@@ -99,7 +99,7 @@ namespace AldeNor
 
             try
             {
-                var client = new RestClient(ServiceEndpoints.GraphV1);
+                using var client = new RestClient(ServiceEndpoints.GraphV1);
 
                 string nextLink = "/users";
 
@@ -189,7 +189,7 @@ namespace AldeNor
         {
             try
             {
-                var client = new RestClient(_baseUrl);
+                using var client = new RestClient(_baseUrl);
                 var request = new RestRequest(
            $"/users?$filter=userPrincipalName eq '{email?.Replace("'", "''")}'",
            Method.Get);

@@ -159,7 +159,7 @@ namespace TeamsBackup.Tests
             RunEngine(jobFile);
             var data = JsonNode.Parse(File.ReadAllText(_dataFile));
             data["teams"][0]["channels"][1]["messages"].AsArray().Add(JsonNode.Parse(
-                @"{ ""id"": ""m9"", ""createdDateTime"": ""2026-12-01T08:00:00Z"", ""from"": { ""user"": { ""id"": ""u-adele"", ""displayName"": ""Adele Vance"" } }, ""body"": { ""contentType"": ""html"", ""content"": ""<p>A third lead.</p>"" } }"));
+                @"{ ""id"": ""m9"", ""createdDateTime"": ""2026-12-01T08:00:00.25Z"", ""from"": { ""user"": { ""id"": ""u-adele"", ""displayName"": ""Adele Vance"" } }, ""body"": { ""contentType"": ""html"", ""content"": ""<p>A third lead.</p>"" } }"));
             File.WriteAllText(_dataFile, data.ToJsonString());
             while (_requests.TryDequeue(out _)) { }
 
@@ -168,6 +168,7 @@ namespace TeamsBackup.Tests
             string leads = Read("Teams", "Sales", "Leads", "Leads.html");
             Assert.Contains("Two new leads", leads);
             Assert.Contains("A third lead.", leads);
+            Assert.Contains("\"2026-12-01T08:00:00.25+00:00\"", Read("MessageCache", "c-sales-leads_messages.json"));
             Assert.Contains(_requests, r => r.Contains("c-sales-leads/messages/delta?") && r.Contains("deltatoken="));
             Assert.Contains(_requests, r => r.Contains("chats/chat-adele-bob/messages") && r.Contains("filter"));
             Assert.Equal(2, new XmlSessionService(_jobId).GetAllSessions().Count);
@@ -237,10 +238,10 @@ namespace TeamsBackup.Tests
         [Fact]
         public void GraphCallsRetryTransientFailuresAndGiveUpOnTheRest()
         {
-            RestResponse Reply(HttpStatusCode code) => new RestResponse
+            RestResponse Reply(HttpStatusCode code, string body = @"{ ""error"": { ""message"": ""x"" } }") => new RestResponse
             {
                 StatusCode = code, IsSuccessStatusCode = code == HttpStatusCode.OK, ResponseStatus = ResponseStatus.Completed,
-                Content = @"{ ""error"": { ""message"": ""x"" } }"
+                Content = body
             };
             string error = null;
             int calls = 0;
@@ -253,6 +254,8 @@ namespace TeamsBackup.Tests
             Assert.True(Run(n => Reply(n == 1 ? HttpStatusCode.ServiceUnavailable : HttpStatusCode.OK)).IsSuccessful);
             Assert.Equal((2, (string)null), (calls, error));
             Assert.Equal(HttpStatusCode.Conflict, Run(n => Reply(HttpStatusCode.Conflict)).StatusCode);
+            Assert.Equal((1, "Conflict"), (calls, error));
+            Assert.Equal("", Run(n => Reply(HttpStatusCode.Conflict, "")).Content);
             Assert.Equal((1, "Conflict"), (calls, error));
             Run(n => Reply(HttpStatusCode.Unauthorized));
             Assert.Equal((2, "Unauthorized: Token could not be refreshed."), (calls, error));
