@@ -133,7 +133,10 @@ namespace TeamsBackup.Tests
             Assert.Equal(TeamsEntryItemsStatus.Success, bobChats.Status);
             // The job list's dashboard shows those records through its module.
             var row = new DashboardRowViewModel();
+            var raised = new System.Collections.Generic.List<string>();
+            row.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
             new TeamsBackupModule().MapFile(bobChats, row);
+            Assert.Contains(nameof(row.CategoryOrSizeDisplay), raised);
             Assert.Equal(("User : bob@contoso.example", DashboardItemsStatus.Success, "Complete"), (row.SecondaryText, row.Status, row.StatusDisplay));
             Assert.Equal(JobExecutionStateEnum.Completed,
                 new JsonWriter<JobExecutionStateModel>(PathHelper.GetExecutionStateFilePath(_jobId)).Read().Status);
@@ -232,6 +235,10 @@ namespace TeamsBackup.Tests
             var teams = new TeamsChannelService(TenantId, ClientId, Secret).FetchTeamWithChannels();
             Assert.Equal(new[] { "General", "Leads" }, teams.Single(t => t.TeamId == "t-sales").Channels.Select(c => c.ChannelDisplayName));
             Assert.Contains(new UserServices(result.AccessToken).FetchUsers(), u => u.UserId == "u-adele" && u.Email == "adele@contoso.example");
+            var data = JsonNode.Parse(File.ReadAllText(_dataFile)).AsObject();
+            data.Remove("domains");
+            File.WriteAllText(_dataFile, data.ToJsonString());
+            Assert.False(connector.ConnectAsync(new Office365CredentialModel { TenantId = TenantId, ClientId = ClientId, ClientSecret = Secret }).Result.Success);
         }
 
         // Failed calls wait for the connectivity probe, which the stand-in answers.

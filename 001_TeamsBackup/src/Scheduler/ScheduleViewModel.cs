@@ -433,8 +433,9 @@ namespace Scheduler
         /// </summary>
         private void ValidateEndDate()
         {
-            // A null end date means the schedule has no end, so it is never an error.
-            if (_data.EndDate == null) { EndDateError = null; return; }
+            // A null end date means the schedule has no end, so it is never an error; nor is one
+            // that the chosen frequency hides (OneTime).
+            if (_data.EndDate == null || !ShowEndDate) { EndDateError = null; return; }
 
             var end   = _data.EndDate.Value.Date;
             var today = DateTime.Today;

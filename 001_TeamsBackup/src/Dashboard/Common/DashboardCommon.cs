@@ -38,7 +38,7 @@ namespace Dashboard.Common
         /// Each count setter also notifies its display twin, because SizeDisplay, SuccessDisplay
         /// and FailedDisplay return the raw count strings.
         /// </summary>
-        public string? TotalCount { get => _totalCount; set { SetProperty(ref _totalCount, value); OnPropertyChanged(nameof(SizeDisplay)); } }
+        public string? TotalCount { get => _totalCount; set { SetProperty(ref _totalCount, value); OnPropertyChanged(nameof(SizeDisplay)); OnPropertyChanged(nameof(CategoryOrSizeDisplay)); } }
         public string? SuccessCount { get => _successCount; set { SetProperty(ref _successCount, value); OnPropertyChanged(nameof(SuccessDisplay)); } }
         public string? FailedCount { get => _failCount; set { SetProperty(ref _failCount, value); OnPropertyChanged(nameof(FailedDisplay)); } }
         /// <summary>
@@ -63,7 +63,7 @@ namespace Dashboard.Common
             // IsInProgress.
             set { SetProperty(ref _remark, value); OnPropertyChanged(nameof(IsInProgress)); OnPropertyChanged(nameof(ShowRemark)); }
         }
-        public string? CategoryLabel { get => _categoryLabel; set => SetProperty(ref _categoryLabel, value); }
+        public string? CategoryLabel { get => _categoryLabel; set { SetProperty(ref _categoryLabel, value); OnPropertyChanged(nameof(CategoryOrSizeDisplay)); } }
         public string? SizeDisplay { get => TotalCount ?? null; }
         public string? SuccessDisplay { get => SuccessCount ?? null; }
         public string? FailedDisplay { get => FailedCount ?? null; }
@@ -89,7 +89,7 @@ namespace Dashboard.Common
 
     /// <summary>
     /// Row for one item being processed right now. Every stored property notifies through
-    /// SetProperty, and CategoryOrTotalDisplay is computed each time it is read.
+    /// SetProperty, and CategoryOrTotalDisplay is computed each time it is read and notified with its two sources.
     /// </summary>
     public class ActiveRowViewModel : TeamsBackup.ViewModels.BaseViewModel.ViewModelBase
 
@@ -111,10 +111,10 @@ namespace Dashboard.Common
         public string? DestinationName { get => _destinationName; set => SetProperty(ref _destinationName, value); }
         public string? DestinationEmail { get => _destinationEmail; set => SetProperty(ref _destinationEmail, value); }
         public string? ItemType { get => _itemType; set => SetProperty(ref _itemType, value); }
-        public string? TotalLabel { get => _totalLabel; set => SetProperty(ref _totalLabel, value); }
+        public string? TotalLabel { get => _totalLabel; set { SetProperty(ref _totalLabel, value); OnPropertyChanged(nameof(CategoryOrTotalDisplay)); } }
         public string? StatusDisplay { get => _statusDisplay; set => SetProperty(ref _statusDisplay, value); }
         public DashboardItemsStatus Status { get => _status; set => SetProperty(ref _status, value); }
-        public string? CategoryLabel { get => _categoryLabel; set => SetProperty(ref _categoryLabel, value); }
+        public string? CategoryLabel { get => _categoryLabel; set { SetProperty(ref _categoryLabel, value); OnPropertyChanged(nameof(CategoryOrTotalDisplay)); } }
         /// <summary>
         /// Shows the category label when it has text and otherwise TotalLabel.
         /// </summary>

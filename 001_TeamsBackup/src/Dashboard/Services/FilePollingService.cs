@@ -49,7 +49,7 @@ namespace Dashboard.Services
 
             if (modified <= _lastModified) return;
             // The time is recorded before reading, so a file that is empty or fails to parse is
-            // not read again until its timestamp changes.
+            // not read again until its timestamp changes; a file still locked is read again next tick.
             _lastModified = modified;
 
             // Only IO and JSON exceptions are swallowed here, including any of those types thrown
@@ -62,7 +62,7 @@ namespace Dashboard.Services
                 if (data == null) return;
                 OnUpdate?.Invoke(data);
             }
-            catch (IOException) { }
+            catch (IOException) { _lastModified = DateTime.MinValue; }
             catch (JsonException) { }
         }
     }

@@ -108,6 +108,8 @@ namespace TeamsBackup.ViewModels
             if (IsLastStep)
             {
                 CreateMigrationJob();
+                // Subscribed again, so a rejected creation still leaves Next following the step.
+                SubscribeToCurrentStep();
                 return;
             }
 

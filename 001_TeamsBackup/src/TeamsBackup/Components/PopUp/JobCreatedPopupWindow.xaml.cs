@@ -1,6 +1,6 @@
 /*
  * Dims the owner window while the popup is up. Going back to the dashboard returns a true dialog
- * result and restores the owner to full opacity.
+ * result; closing either way restores the owner to full opacity.
  */
 using System.Windows;
 
@@ -13,7 +13,9 @@ namespace TeamsBackup.Components.PopUp
         public JobCreatedPopupWindow()
         {
             InitializeComponent();
-            ApplyOwnerDim(OwnerDimOpacity);
+            // The owner is assigned after construction, so the dim waits for Loaded; any close restores it.
+            Loaded += (_, _) => ApplyOwnerDim(OwnerDimOpacity);
+            Closed += (_, _) => ApplyOwnerDim(1.0);
         }
 
         private void GoToDashboard_Click(object sender, RoutedEventArgs e)

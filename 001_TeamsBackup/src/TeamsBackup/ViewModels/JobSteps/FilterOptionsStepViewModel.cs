@@ -261,7 +261,7 @@ namespace TeamsBackup.ViewModels.JobSteps
                 dateClause = $" from {from} to {to}";
             }
 
-            FilterSummary = $"{mode} of {dateClause}.";
+            FilterSummary = $"{mode}{dateClause}.";
         }
 
         // ── Wizard lifecycle ──────────────────────────────────────────────────

@@ -296,12 +296,15 @@ namespace TeamsBackup.ViewModels.JobSteps
                 .Select(u => u.UserId)
                 .ToHashSet();
 
-            // Only channel and user check states are assigned here; team states are not set
-            // directly.
+            // Channel and user check states are assigned here; a team's state is set directly only
+            // when it has no channels, matched on its team id.
+            var savedTeamIds = (context.TeamsSelected ?? new List<TeamWithChannels>()).Select(t => t.TeamId).ToHashSet();
             foreach (var team in _allTeams)
             {
                 foreach (var channel in team.Channels)
                     channel.IsChecked = selectedTeamIds.Contains(channel.Id);
+                if (team.Channels.Count == 0)
+                    team.IsChecked = savedTeamIds.Contains(team.Id);
             }
 
             foreach (var user in _allUsers)

@@ -139,8 +139,8 @@ public class TeamsHistroyViewModel : BaseHistroyDashboardViewModel<TeamSessionIt
             return;
         }
 
-        // Any exception, including one thrown by EndSession part-way through the loop, leaves
-        // Sessions unassigned by this call; sessions already ended in the file stay ended.
+        // Any exception, including one thrown by EndSession part-way through the loop, empties
+        // Sessions, so no other job's sessions stay listed; sessions already ended in the file stay ended.
         try
         {
             // A new XmlSessionService is built for each load, bound to the selected job's ID.
@@ -195,6 +195,7 @@ public class TeamsHistroyViewModel : BaseHistroyDashboardViewModel<TeamSessionIt
         }
         catch (Exception ex)
         {
+            Sessions = new ObservableCollection<SessionModel>();
         }
     }
 
@@ -240,8 +241,8 @@ public class TeamsHistroyViewModel : BaseHistroyDashboardViewModel<TeamSessionIt
                 }
             }
 
-            // Cleared only after the fetch and health check succeeded, so on an exception the
-            // previous session's teams stay on screen.
+            // Cleared after the fetch and health check, and also when either throws, so the
+            // previous session's teams never stay on screen.
             DetailItems.Clear();
             foreach (var teamSession in teams)
             {
@@ -260,6 +261,7 @@ public class TeamsHistroyViewModel : BaseHistroyDashboardViewModel<TeamSessionIt
         }
         catch (Exception ex)
         {
+            DetailItems.Clear();
         }
     }
 
@@ -284,7 +286,7 @@ public class TeamsHistroyViewModel : BaseHistroyDashboardViewModel<TeamSessionIt
                 }
             }
 
-            // As with teams, the old rows are kept if anything above throws.
+            // As with teams, the old rows are also cleared if anything above throws.
             Users.Clear();
             foreach (var u in list)
             {
@@ -302,6 +304,7 @@ public class TeamsHistroyViewModel : BaseHistroyDashboardViewModel<TeamSessionIt
         }
         catch (Exception ex)
         {
+            Users.Clear();
         }
     }
 

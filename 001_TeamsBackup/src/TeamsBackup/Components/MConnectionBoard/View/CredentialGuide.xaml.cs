@@ -576,7 +576,7 @@ namespace TeamsBackup.Components.MConnectionBoard.View
     var chev = document.getElementById(chevId);
     chev.style.cssText = '-ms-transform:rotate(0deg);transform:rotate(0deg);';
 
-    doneCount = doneCount + 1;
+    if (num.getAttribute('data-done') !== '1') { num.setAttribute('data-done', '1'); doneCount = doneCount + 1; }
     updateProgress();
   }
 

@@ -122,14 +122,16 @@ namespace TeamsBackup.Components.MicrosoftConnectionBoard.ViewModel
             Window owner = Application.Current.MainWindow;
             owner.Opacity = 0.6;
             var pickerWindow = new PerviouslyConnectedTentantWindow (PerviousTentantCreadViewModel);
+            Action closePicker = () => pickerWindow.Close();
             try
             {
                 // Load must run before ShowDialog, which blocks until the picker closes.
                 PerviousTentantCreadViewModel.Load();
                 pickerWindow.Owner = owner;
                 // The picker view model raises CloseAction after a connection attempt or on
-                // cancel, which closes this window and lets ShowDialog return.
-                PerviousTentantCreadViewModel.CloseAction += () => pickerWindow.Close();
+                // cancel, which closes this window and lets ShowDialog return; the handler is
+                // removed again when the picker is done.
+                PerviousTentantCreadViewModel.CloseAction += closePicker;
                 pickerWindow.ShowDialog();
             }
             catch (Exception EX)
@@ -138,6 +140,7 @@ namespace TeamsBackup.Components.MicrosoftConnectionBoard.ViewModel
             }
               finally
             {
+                PerviousTentantCreadViewModel.CloseAction -= closePicker;
                 owner.Opacity = 1.0;
             }
 

@@ -56,6 +56,11 @@ namespace TeamsBackup.Components.O365Cread.Services
                     };
                 }
                 var domain = authService.getDomain(token, ref error);
+                // A failed domain lookup ends the attempt too, so no connection without a domain is remembered.
+                if (!string.IsNullOrEmpty(error))
+                {
+                    return new ConnectionResult { Success = false, Error = error };
+                }
                 return new ConnectionResult
                 {
                     Success = true,

@@ -141,7 +141,7 @@ namespace TeamsBackup.Components.O365Cread.ViewModel
             }
             catch (Exception EX)
             {
-
+                System.Windows.MessageBox.Show($"The connection works, but it could not be saved for later: {EX.Message}");
             }
 
         }
