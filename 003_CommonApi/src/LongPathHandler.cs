@@ -17,7 +17,7 @@ namespace CommonApi
             {
                 if (path.Length > 260)
                 {
-                    path = LongPathPrefix + path;
+                    path = EnsureLongPath(path);
                 }
             }
             catch (Exception)
@@ -32,7 +32,7 @@ namespace CommonApi
             {
                 if (path.Length > 260)
                 {
-                    path = LongPathPrefix + path;
+                    path = EnsureLongPath(path);
                 }
             }
             catch (Exception)
@@ -42,8 +42,8 @@ namespace CommonApi
 
         /// <summary>
         /// Adds the long-path prefix to rooted paths of 260 characters or more. Blank and relative
-        /// paths are returned unchanged, and a path that already has the prefix is not prefixed
-        /// again.
+        /// paths are returned unchanged, a path that already has the prefix is not prefixed
+        /// again, and a network path (\\server\share) takes the \\?\UNC\ form.
         /// </summary>
         public static string EnsureLongPath(string path)
         {
@@ -59,7 +59,7 @@ namespace CommonApi
 
             if (fullPath.Length >= 260 && !fullPath.StartsWith(LongPathPrefix))
             {
-                return LongPathPrefix + fullPath;
+                return fullPath.StartsWith("\\\\") ? LongPathPrefix + "UNC\\" + fullPath.Substring(2) : LongPathPrefix + fullPath;
             }
 
             return fullPath;

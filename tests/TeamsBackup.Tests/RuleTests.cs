@@ -46,6 +46,9 @@ namespace TeamsBackup.Tests
             string longPath = LongPathHandler.EnsureLongPath(Path.Combine(_dir, new string('x', 260)));
             Assert.StartsWith(@"\\?\", longPath);
             Assert.Equal(longPath, LongPathHandler.EnsureLongPath(longPath));
+            string handled = longPath;
+            new LongPathHandler().HandleLongFilePath(ref handled);
+            Assert.Equal(longPath, handled);
         }
 
         [Fact]
