@@ -92,11 +92,10 @@ namespace EnumTeamsBackup
                             //    separators.
                             attachment.ContentUrl = Path.Combine(Path.GetFullPath(resourcesFolder), finalName);
                         }
-                        catch (InvalidOperationException ex)
+                        catch (Exception ex)
                         {
-                            // Only InvalidOperationException is counted per attachment; any other
-                            // exception leaves this loop and ends processing for the remaining
-                            // messages.
+                            // Any failure is counted per attachment, and the remaining
+                            // attachments and messages still run.
                             failedCount++;
                             logger.WriteLog($"      -> WARNING: failed to resolve/download attachment '{attachment.Name}': {ex.Message}", 70, "DownloadAttachmentsForMessages");
                         }
@@ -118,8 +117,8 @@ namespace EnumTeamsBackup
         // link we record always agree. The desired name is sanitized first.
         private static string GetUniqueFilePath(string folder, string desiredName, out string finalName)
         {
-            // On any failure both the path and finalName come back null, and the caller then works
-            // with a null path.
+            // Any failure is thrown as an InvalidOperationException, which the caller counts as a
+            // failed attachment.
             try {
                 Directory.CreateDirectory(folder);
                 string sanitized = SanitizeForPath(desiredName);
@@ -150,8 +149,7 @@ namespace EnumTeamsBackup
                 return path;
             }
             catch(Exception ex) {
-                finalName = null;
-                return null;
+                throw new InvalidOperationException(ex.Message, ex);
             }
         }
 

@@ -105,6 +105,7 @@ namespace EnumTeamsBackup
             // Shared by all channels of one team, so the success and failure totals reported grow
             // per team.
             StatisticalCount statisticalCount = new StatisticalCount() { SuccessCount =0,FailureCount =0};
+            bool teamFailed = false;
             try
             {
                 if (!CheckCanContinue()) return;
@@ -140,13 +141,14 @@ namespace EnumTeamsBackup
                 }
             }
             catch (Exception ex) {
+                teamFailed = true;
                 Context.teamsBackupProgressWriter.MarkFailed(TeamsEntryItemKind.Channel, teams.TeamDisplayName, ex.Message);
                 UpdateTeamMapping(teams, StatusFailed);
             }
             finally {
-                // Runs on every path, so a team marked Failed in the catch above is then
-                // overwritten with Completed or Stopped.
-                FinalizeTeamStatus(teams);
+                // A team marked Failed in the catch above keeps that status; every other path
+                // ends as Completed or Stopped.
+                if (!teamFailed) FinalizeTeamStatus(teams);
             }
         }
         private void FinalizeTeamStatus(TeamWithChannels teams)

@@ -197,10 +197,16 @@ namespace EnumTeamsBackup
         {
             try
             {
+                // Two chats of this user with the same name get apart: the later one adds its chat id.
+                var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // Backup group chats
                 foreach (var group in groupChats)
                 {
+                    if (!CheckCanContinue())
+                        break;
                     var groupDisplayName = GetGroupChatDisplayName(group);
+                    if (!usedNames.Add(groupDisplayName))
+                        groupDisplayName = $"{groupDisplayName} {group.ChatId}";
                     var groupsFolder_userFolders = PathHelper.getUserGroupFolder(Context.Job.DestinationPath,
                                                                                 chatCtx.UserEmail,
                                                                                 groupDisplayName);
@@ -244,8 +250,10 @@ namespace EnumTeamsBackup
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Context.error = ex.Message;
+                LogError(ex);
             }
         }
         private void ChatsItemsBackup(ChatsContext chatCtx, StatisticalCount count)
@@ -305,7 +313,7 @@ namespace EnumTeamsBackup
 
                 if (!CheckCanContinue())
                 {
-                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Group, chatGroupCtx.GroupName, "Job is Stopped By User");
+                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Chat, chatGroupCtx.UserEmail, "Job is Stopped By User");
                     // When stopped before any work starts, the method returns, and the finally
                     // block still records the empty report row.
                     return;
@@ -475,7 +483,7 @@ namespace EnumTeamsBackup
                 // mode it keeps the previously loaded LastSyncedAt, so the next run retries from
                 // the same point.
                 Context.JsonSyncStateRepository.Save(syncState);
-                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Group,
+                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Chat,
                     chatGroupCtx.UserEmail, count.SuccessCount, ++count.FailureCount);
                 Context.teamsBackupProgressWriter.SetActiveItem(active);
                 LogError(ex);
@@ -526,7 +534,7 @@ namespace EnumTeamsBackup
                 Context.teamsBackupProgressWriter.SetActiveItem(active);
                 if (!CheckCanContinue())
                 {
-                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Chat, chatCtx.UserDisplayName,"Job is Stopped By User");
+                    Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Chat, chatCtx.UserEmail,"Job is Stopped By User");
                     return;
                 }
 

@@ -80,9 +80,9 @@ namespace EnumTeamsBackup
                             error = ex.Message;
                             Context.teamsBackupProgressWriter.MarkFailed(TeamsEntryItemKind.Group, _groupReadWriteIdDashBoard, ex.Message);
                             groups = new List<GroupChatSummary>();
-                            // This return leaves the whole method, so users after this one are not
-                            // processed; the finally below still marks the entry.
-                            return;
+                            // This user is left and the next one runs; the finally below still
+                            // marks the entry.
+                            continue;
                         }
 
                         // The second progress call carries the number of group chats found for
@@ -95,6 +95,9 @@ namespace EnumTeamsBackup
                         {
                             string displayName = GetGroupChatDisplayName(group);
                             string folderName = SanitizeForPath(displayName);
+                            // Another chat already saved under this name keeps it; this one is told apart by its chat id.
+                            if (Context.ProcessedGroupChatKeys.Any(p => p.Key != group.ChatId && Path.GetFileName(Path.GetDirectoryName(p.Value)) == folderName))
+                                folderName = SanitizeForPath($"{displayName} {group.ChatId}");
                             string groupFolder = PathHelper.getUserGroupFolder(Context.Job.DestinationPath, user.Email, folderName);
                             string groupChatsFolder = PathHelper.getGroupChatsFolder(Context.Job.DestinationPath, folderName);
                             TeamsEntryItemActive teamsItem = new TeamsEntryItemActive()
@@ -169,8 +172,11 @@ namespace EnumTeamsBackup
                             }
                             catch (Exception ex)
                             {
-                                // A failure on one chat is logged and the loop moves on to the
-                                // next chat.
+                                // A failure on one chat is counted, marked on its item and logged,
+                                // and the loop moves on to the next chat.
+                                Context.teamsBackupProgressWriter.updateCount(TeamsEntryItemKind.Group, _groupReadWriteIdDashBoard, statisticalCount.SuccessCount, ++statisticalCount.FailureCount);
+                                teamsItem.Status = TeamsEntryActiveItemsStatus.Failed;
+                                Context.teamsBackupProgressWriter.SetActiveItem(teamsItem);
                                 LogError(ex);
                             }
                             finally
@@ -187,13 +193,13 @@ namespace EnumTeamsBackup
                     }
                     finally
                     {
-                        // Whatever happened for this user, the group entry ends as stopped when a
-                        // stop was requested and as success otherwise.
+                        // The group entry ends as stopped when a stop was requested, stays failed
+                        // when listing the chats failed, and ends as success otherwise.
                         if (!CheckCanContinue())
                         {
                             Context.teamsBackupProgressWriter.MarkStopped(TeamsEntryItemKind.Group, _groupReadWriteIdDashBoard, "Job is Stopped By User");
                         }
-                        else
+                        else if (string.IsNullOrEmpty(error))
                         {
                             Context.teamsBackupProgressWriter.MarkSuccess(TeamsEntryItemKind.Group, _groupReadWriteIdDashBoard);
                         }

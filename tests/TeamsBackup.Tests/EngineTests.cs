@@ -109,6 +109,10 @@ namespace TeamsBackup.Tests
         [Fact]
         public void BackupJobWritesChannelsChatsAttachmentsReportsAndSession()
         {
+            var tenant = JsonNode.Parse(File.ReadAllText(_dataFile));
+            tenant["chats"].AsArray().Add(JsonNode.Parse(@"{ ""id"": ""chat-launch-2"", ""chatType"": ""group"", ""topic"": ""Launch crew"", ""members"": [ ""u-bob"", ""u-carol"" ],
+                ""messages"": [ { ""id"": ""gm9"", ""createdDateTime"": ""2026-11-10T08:00:00Z"", ""from"": { ""user"": { ""id"": ""u-carol"", ""displayName"": ""Carol Diaz"" } }, ""body"": { ""contentType"": ""html"", ""content"": ""<p>Second crew here.</p>"" } } ] }"));
+            File.WriteAllText(_dataFile, tenant.ToJsonString());
             RunEngine(WriteJob());
 
             string general = Read("Teams", "Sales", "General", "General.html");
@@ -122,6 +126,7 @@ namespace TeamsBackup.Tests
             string group = Read("Users-Chat", "bob@contoso.example", "Groups", "Launch crew", "Group_Launch crew.html");
             Assert.Contains("Adele Vance added Bob Stone, Carol Diaz to the chat", group);
             Assert.Contains("https://contoso.example/tabs/board", group);
+            Assert.Contains("Second crew here.", Read("Users-Chat", "bob@contoso.example", "Groups", "Launch crew chat-launch-2", "Group_Launch crew chat-launch-2.html"));
             Assert.Equal("Quarter plan: grow the northern region.", Read("Resources", "plan.txt"));
             Assert.Equal(2, JsonNode.Parse(Read("Resources", "manifest.json")).AsObject().Count);
             Assert.Contains("\"m1r1\"", Read("MessageCache", "c-sales-general_messages.json"));
