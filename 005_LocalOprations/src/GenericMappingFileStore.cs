@@ -63,14 +63,14 @@ namespace LocalOprations
 
         public List<T> Load()
         {
-            // Null on a failed operation, since WithLock swallows exceptions and returns default.
-            return WithLock(() => LoadInternal().Items);
+            // Empty on a failed operation, since WithLock swallows exceptions and returns default.
+            return WithLock(() => LoadInternal().Items) ?? new List<T>();
         }
 
         private MappingFile<T> LoadInternal()
         {
-            // A missing, empty or unparsable file all read as an empty list, so a damaged file is
-            // overwritten at the next save rather than reported.
+            // A missing file reads as an empty list. A file that cannot be read or parsed throws,
+            // so UpdateItem and Seed leave it as it is instead of overwriting its items.
             try
             {
                 if (!File.Exists(_filePath))
@@ -86,7 +86,7 @@ namespace LocalOprations
             }
             catch
             {
-                return new MappingFile<T>();
+                throw;
             }
         }
 
@@ -110,7 +110,7 @@ namespace LocalOprations
                 }
 
                 // Writes in place; an exception mid-serialize can leave a truncated file, which
-                // later loads as empty.
+                // later fails to load.
                 using (var writer = new StreamWriter(_filePath))
                 {
                     _serializer.Serialize(writer, file);
@@ -129,9 +129,8 @@ namespace LocalOprations
         {
             WithLock(() =>
             {
-                // Files of 100 bytes or less count as unseeded, which covers an empty file or a
-                // root element with no items.
-                if (File.Exists(_filePath) && new FileInfo(_filePath).Length > 100)
+                // A file that holds no items counts as unseeded.
+                if (File.Exists(_filePath) && LoadInternal().Items.Count > 0)
                 {
                     return true; // Already seeded, do not overwrite
                 }
@@ -171,8 +170,8 @@ namespace LocalOprations
         private TResult WithLock<TResult>(Func<TResult> action)
         {
             // Waits with no timeout; a holder that never releases blocks every caller on this
-            // path.
-            _mutex.WaitOne();
+            // path. A mutex left by a process that died is taken over (the lock is then held).
+            try { _mutex.WaitOne(); } catch (AbandonedMutexException) { }
             try
             {
                 return action();
@@ -184,8 +183,7 @@ namespace LocalOprations
             }
             finally
             {
-                // ReleaseMutex throws when the wait ended in an abandoned-mutex exception and the
-                // lock was not held, so the error is suppressed.
+                // ReleaseMutex throws when the lock is not held, so the error is suppressed.
                 try { _mutex.ReleaseMutex(); } catch { /* ignore */ }
             }
         }

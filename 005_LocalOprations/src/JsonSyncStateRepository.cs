@@ -37,10 +37,10 @@ namespace LocalOprations
             {
                 var json = File.ReadAllText(_filePath);
                 // A corrupt file reads as empty, and the next Save then replaces it with just the
-                // one new state.
+                // one new state. A file that cannot be read throws, so Save does not overwrite it.
                 return JsonSerializer.Deserialize<List<ResourceSyncState>>(json, _jsonOptions) ?? new List<ResourceSyncState>();
             }
-            catch
+            catch (JsonException)
             {
                 return new List<ResourceSyncState>();
             }

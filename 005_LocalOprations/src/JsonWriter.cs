@@ -35,7 +35,7 @@ namespace LocalOprations
             try
             {
                 // Wait for the mutex - maximum wait time of 30 seconds
-                lockTaken = _mutex.WaitOne(TimeSpan.FromSeconds(30));
+                lockTaken = TakeLock(TimeSpan.FromSeconds(30));
 
                 if (!File.Exists(_filePath))
                 {
@@ -63,7 +63,8 @@ namespace LocalOprations
             bool lockTaken = false;
             try
             {
-                lockTaken = _mutex.WaitOne(TimeSpan.FromSeconds(10));
+                lockTaken = TakeLock(TimeSpan.FromSeconds(10));
+                if (!lockTaken) throw new TimeoutException("Another process still holds the file's lock; nothing was written.");
 
                 string tempPath = _filePath + ".tmp";
                 // Serialize to a temporary file first
@@ -94,8 +95,9 @@ namespace LocalOprations
             try
             {
                 // Unlike Read, an exception here causes nothing to be written, so the old file
-                // survives unchanged.
-                lockTaken = _mutex.WaitOne(TimeSpan.FromSeconds(10));
+                // survives unchanged; so does a lock that another process still holds.
+                lockTaken = TakeLock(TimeSpan.FromSeconds(10));
+                if (!lockTaken) throw new TimeoutException("Another process still holds the file's lock; nothing was written.");
 
                 // Read inline without taking the lock again
                 var state = File.Exists(_filePath)
@@ -119,6 +121,13 @@ namespace LocalOprations
             {
                 if (lockTaken) _mutex.ReleaseMutex();
             }
+        }
+
+        // A mutex left by a process that died is taken over: WaitOne then throws, yet the lock is held.
+        private bool TakeLock(TimeSpan wait)
+        {
+            try { return _mutex.WaitOne(wait); }
+            catch (AbandonedMutexException) { return true; }
         }
 
         // We MUST hash the path to create a valid mutex name.

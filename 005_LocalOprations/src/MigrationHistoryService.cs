@@ -94,14 +94,14 @@ namespace LocalOprations
                     {
                         try
                         {
-                            // A bad file yields an empty collection from LoadXml, so it is skipped
-                            // rather than aborting the whole report.
+                            // A bad file throws from LoadXml, so it is skipped rather than
+                            // aborting the whole report.
                             all.AddRange(LoadXml<TeamsReportCollection>(f).Items);
                         }
                         catch (Exception) { }
                     }
                     return all;
-                });
+                }) ?? new List<TeamsReportItems>();
             }
             catch (Exception)
             {
@@ -145,7 +145,7 @@ namespace LocalOprations
                         catch (Exception) { }
                     }
                     return all;
-                });
+                }) ?? new List<UsersReportItems>();
             }
             catch (Exception)
             {
@@ -177,13 +177,12 @@ namespace LocalOprations
                 using var stream = new System.IO.FileStream(
                     LongPathHandler.EnsureLongPath(path), System.IO.FileMode.Open,
                     System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                // Any parse failure returns an empty collection, and the next append to that file
-                // then overwrites its rows.
+                // Any read or parse failure throws, so an append leaves that file's rows as they are.
                 return (T)serializer.Deserialize(stream);
             }
             catch (Exception)
             {
-                return new T();
+                throw;
             }
         }
 
@@ -241,8 +240,8 @@ namespace LocalOprations
             }
             catch (Exception)
             {
-                // On failure the caller gets null, not an empty list; the outer catch in the
-                // report getters only sees exceptions.
+                // On failure the caller gets null, not an empty list; the report getters turn it
+                // into an empty list.
                 return default(T);
             }
             finally

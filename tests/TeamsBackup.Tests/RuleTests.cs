@@ -76,6 +76,23 @@ namespace TeamsBackup.Tests
             writer.Update(s => s.ListOfJobs.Add(new JobListItem { JobId = "b" }));
             Assert.Equal("{ broken", File.ReadAllText(Path.Combine(_dir, "jobs.json")));
             Assert.Empty(writer.Read().ListOfJobs);
+
+            // Another process still writing past the wait: nothing is written over its work.
+            using var held = new System.Threading.ManualResetEventSlim();
+            var holder = new System.Threading.Thread(() =>
+            {
+                using var other = new System.Threading.Mutex(false, "held-" + _jobId);
+                other.WaitOne();
+                held.Wait();
+                other.ReleaseMutex();
+            });
+            holder.Start();
+            var blocked = new JsonWriter<JobStateStore>(Path.Combine(_dir, "jobs.json"), "held-" + _jobId);
+            System.Threading.Thread.Sleep(200);
+            blocked.Write(new JobStateStore());
+            held.Set();
+            holder.Join();
+            Assert.Equal("{ broken", File.ReadAllText(Path.Combine(_dir, "jobs.json")));
         }
 
         [Fact]
@@ -91,6 +108,18 @@ namespace TeamsBackup.Tests
             var users = store.Load();
             Assert.Equal(new[] { "u1", "u2" }, users.Select(u => u.UserId));
             Assert.Equal(new[] { "Completed", "Failed" }, users.Select(u => u.Status));
+
+            // A lock left by a writer that died is taken over, and a file cut short by such a
+            // writer is not overwritten.
+            string path = Path.Combine(_dir, "users.xml");
+            string name = "GenericMappingFileStore_" + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(path.ToUpperInvariant())));
+            var dead = new System.Threading.Thread(() => new System.Threading.Mutex(false, name).WaitOne());
+            dead.Start();
+            dead.Join();
+            string cut = File.ReadAllText(path)[..150];
+            File.WriteAllText(path, cut);
+            store.UpdateItem(u => u.UserId == "u3", u => u.Status = "Queued", u => u.UserId = "u3");
+            Assert.Equal(cut, File.ReadAllText(path));
         }
 
         [Fact]
@@ -151,6 +180,12 @@ namespace TeamsBackup.Tests
             Assert.Empty(history.GetTeamsReportByStatus("t1", "failed"));
             Assert.Equal(4, history.GetUsersReportByStatus("u1", "Completed").Single().MessageCount);
             Assert.Empty(new MigrationHistoryService(_jobId, "2").GetTeamReport("t1"));
+
+            string current = PathHelper.GetNextSequenceFilePath(PathHelper.GetMigrationDetailsDirectoryPath(_jobId, "1", "team_t1"), 1 << 20);
+            File.WriteAllText(current, File.ReadAllText(current)[..120]);
+            string cut = File.ReadAllText(current);
+            history.AddTeamItem("t1", new TeamsReportItems { ChannelName = "Late", Status = "Completed" });
+            Assert.Equal(cut, File.ReadAllText(current));
         }
 
         [Fact]
