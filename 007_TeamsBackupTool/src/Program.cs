@@ -174,9 +174,16 @@ namespace TeamsBackupTool
                 }
                 catch (Exception item)
                 {
-                    // Exceptions after the session has started are only logged; the session,
-                    // progress and metadata keep whatever state they last held.
+                    // Exceptions after the session has started end it as Failed with the reason,
+                    // and the progress and metadata show the job as Failed.
                     loggerDEL.WriteLog("[EXECEPTION]:" + item.Message);
+                    EndSession(sessionService, sessionId, loggerDEL, "Failed", item.Message);
+                    progress.SetJobStatus(JobExecutionStateEnum.Failed);
+                    UpdateJobMetadata(jobId, r =>
+                    {
+                        var localJob = r.ListOfJobs.FirstOrDefault(x => x.JobId == jobId);
+                        if (localJob != null) localJob.Status = JobExecutionStateEnum.Failed;
+                    });
                     return;
                 }
 

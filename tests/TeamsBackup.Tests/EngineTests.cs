@@ -223,6 +223,14 @@ namespace TeamsBackup.Tests
             Assert.Equal("Failed", session.Status);
             Assert.Equal("Invalid or missing job file", session.Remark);
             Assert.NotNull(session.EndTime);
+
+            // A job file that another process holds open ends the next session as Failed too.
+            string jobFile = WriteJob();
+            using (new FileStream(jobFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                RunEngine(jobFile);
+            Assert.Equal("Failed", LastSession().Status);
+            Assert.Equal(JobExecutionStateEnum.Failed,
+                new JsonWriter<JobStateStore>(PathHelper.GetJobStatusMetaDataPath()).Read().ListOfJobs.Single(j => j.JobId == _jobId).Status);
         }
 
         [Fact]
