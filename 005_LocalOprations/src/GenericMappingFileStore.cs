@@ -71,22 +71,15 @@ namespace LocalOprations
         {
             // A missing file reads as an empty list. A file that cannot be read or parsed throws,
             // so UpdateItem and Seed leave it as it is instead of overwriting its items.
-            try
+            if (!File.Exists(_filePath))
             {
-                if (!File.Exists(_filePath))
-                {
-                    return new MappingFile<T>();
-                }
-
-                using (var reader = new StreamReader(_filePath))
-                {
-                    var file = (MappingFile<T>)_serializer.Deserialize(reader);
-                    return file ?? new MappingFile<T>();
-                }
+                return new MappingFile<T>();
             }
-            catch
+
+            using (var reader = new StreamReader(_filePath))
             {
-                throw;
+                var file = (MappingFile<T>)_serializer.Deserialize(reader);
+                return file ?? new MappingFile<T>();
             }
         }
 

@@ -171,19 +171,12 @@ namespace LocalOprations
                 return new T();
             }
 
-            try
-            {
-                var serializer = new XmlSerializer(typeof(T));
-                using var stream = new System.IO.FileStream(
-                    LongPathHandler.EnsureLongPath(path), System.IO.FileMode.Open,
-                    System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                // Any read or parse failure throws, so an append leaves that file's rows as they are.
-                return (T)serializer.Deserialize(stream);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            var serializer = new XmlSerializer(typeof(T));
+            using var stream = new System.IO.FileStream(
+                LongPathHandler.EnsureLongPath(path), System.IO.FileMode.Open,
+                System.IO.FileAccess.Read, System.IO.FileShare.Read);
+            // Any read or parse failure throws, so an append leaves that file's rows as they are.
+            return (T)serializer.Deserialize(stream);
         }
 
         private void SaveXml<T>(string path, T data)
