@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
 using TeamsBackup.Core;
 using TeamsBackup.Models;
 using TeamsBackup.ViewModels.BaseViewModel;
