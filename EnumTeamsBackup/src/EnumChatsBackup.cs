@@ -207,7 +207,7 @@ namespace EnumTeamsBackup
                     var groupDisplayName = GetGroupChatDisplayName(group);
                     if (!usedNames.Add(groupDisplayName))
                         groupDisplayName = $"{groupDisplayName} {group.ChatId}";
-                    var groupsFolder_userFolders = PathHelper.getUserGroupFolder(Context.Job.DestinationPath,
+                    var userGroupFolder = PathHelper.getUserGroupFolder(Context.Job.DestinationPath,
                                                                                 chatCtx.UserEmail,
                                                                                 groupDisplayName);
 
@@ -218,7 +218,7 @@ namespace EnumTeamsBackup
                     if (Context.ProcessedGroupChatKeys.TryGetValue(group.ChatId, out string sourcePath))
                     {
                         string fileName = Path.GetFileName(sourcePath);
-                        string destinationPath = Path.Combine(groupsFolder_userFolders, fileName);
+                        string destinationPath = Path.Combine(userGroupFolder, fileName);
 
                         File.Copy(sourcePath, destinationPath, true);
                     }
@@ -234,11 +234,11 @@ namespace EnumTeamsBackup
                             UserEmail = chatCtx.UserEmail,
                             UserName = chatCtx.UserDisplayName,
                             UserId = chatCtx.UserId,
-                            UserGroupFolderPath = groupsFolder_userFolders,
+                            UserGroupFolderPath = userGroupFolder,
                             TempGroupBackupFolder = groupsFolder,
 
                             RelativePathToResource = GetRelativePrefixToRoot(
-                                groupsFolder_userFolders,
+                                userGroupFolder,
                                 Context.Job.DestinationPath)
                         };
 
