@@ -11,7 +11,7 @@ namespace AldeNor
     {
         LogGenerator m_objLogger;
         string m_StrTenantID = "";
-        string m_StrÇlientID = "";
+        string m_StrClientID = "";
         string m_StrSecretID = "";
         /// <summary>
         /// Starts at construction time, but the empty m_Token alone forces the first request.
@@ -27,7 +27,7 @@ namespace AldeNor
         public TokkenHandler(string TenantId, string ClientID, string Secret, LogGenerator logger = null)
         {
             m_StrTenantID = TenantId;
-            m_StrÇlientID = ClientID;
+            m_StrClientID = ClientID;
             m_StrSecretID = Secret;
             m_objLogger = logger;
         }
@@ -55,7 +55,7 @@ namespace AldeNor
                 objRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 
                 objRequest.AddParameter("grant_type", "client_credentials");
-                objRequest.AddParameter("client_id", m_StrÇlientID);
+                objRequest.AddParameter("client_id", m_StrClientID);
                 objRequest.AddParameter("client_secret", m_StrSecretID);
                 objRequest.AddParameter("scope", scopes);
 

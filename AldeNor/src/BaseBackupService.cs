@@ -210,10 +210,10 @@ namespace AldeNor
             {
                 foreach (var a in att)
                 {
-                    string contentType2 = (a["contentType"] != null) ? a["contentType"].ToString() : "";
+                    string attachmentContentType = (a["contentType"] != null) ? a["contentType"].ToString() : "";
                     string attId = (a["id"] != null) ? a["id"].ToString() : "";
 
-                    if (contentType2 == "reference")
+                    if (attachmentContentType == "reference")
                     {
                         attachments.Add(new BackupAttachment
                         {
@@ -221,7 +221,7 @@ namespace AldeNor
                             ContentUrl = (a["contentUrl"] != null) ? a["contentUrl"].ToString() : ""
                         });
                     }
-                    else if (contentType2 == "messageReference")
+                    else if (attachmentContentType == "messageReference")
                     {
                         // A reply to an existing chat message: its 'content' is a JSON string
                         // carrying the sender and a preview of the message being replied to.
@@ -247,7 +247,7 @@ namespace AldeNor
                             }
                         }
                     }
-                    else if (contentType2 == "tabReference")
+                    else if (attachmentContentType == "tabReference")
                     {
                         // e.g. a Files tab opened in a chat — not a file we can copy, just record it.
                         string tabId = (a["id"] != null) ? a["id"].ToString() : "";
