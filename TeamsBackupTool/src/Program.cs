@@ -25,7 +25,7 @@ namespace TeamsBackupTool
 
         public static void Main(string[] args)
         {
-            LogGenerator loggerDEL = new LogGenerator("EXE_CONTEXT", GetArgument(args, "--jobId"));
+            LogGenerator loggerExe = new LogGenerator("EXE_CONTEXT", GetArgument(args, "--jobId"));
             try
             {
                 Console.WriteLine("Backup Engine Started");
@@ -45,7 +45,7 @@ namespace TeamsBackupTool
                 try
                 {
                     // Load, deserialize, decrypt, validate job
-                    JobModel? job = LoadAndValidateJob(args, sessionService, sessionId, loggerDEL);
+                    JobModel? job = LoadAndValidateJob(args, sessionService, sessionId, loggerExe);
                     // LoadAndValidateJob has already ended the session and logged the reason when
                     // it returns null.
                     if (job == null) return;
@@ -70,7 +70,7 @@ namespace TeamsBackupTool
                             loggerJob.WriteLog("[WARB]:not found any  Jobs");
                     });
 
-                    string destinationFolder = PathHelper.getResourceFolder(job.DestinationPath); ;
+                    string destinationFolder = PathHelper.getResourceFolder(job.DestinationPath);
                     var manifestPath = Path.Combine(destinationFolder, "manifest.json");
                     var manifest = new AttachmentManifest(manifestPath);
 
@@ -78,7 +78,7 @@ namespace TeamsBackupTool
                     // leaves the previous progress in place.
                     progress.ResetProgress();
 
-                    MigrationHistoryService histroyServer = new MigrationHistoryService(job.Id,sessionId);
+                    MigrationHistoryService historyService = new MigrationHistoryService(job.Id,sessionId);
 
 
 
@@ -120,7 +120,7 @@ namespace TeamsBackupTool
 
                     try
                     {
-                        RunningBackup(job,controller,isDemo, loggerJob,manifest,progress, userMapping,teamsMapping, histroyServer);
+                        RunningBackup(job,controller,isDemo, loggerJob,manifest,progress, userMapping,teamsMapping, historyService);
                     }
                     finally
                     {
@@ -130,7 +130,7 @@ namespace TeamsBackupTool
                         // RunningBackup logged an exception.
                         if (!controller.ShouldStop())
                         {
-                            EndSession(sessionService, sessionId, loggerDEL);
+                            EndSession(sessionService, sessionId, loggerExe);
                             progress.SetJobStatus(JobExecutionStateEnum.Completed);
                             UpdateJobMetadata(job.Id, r =>
                             {
@@ -147,12 +147,12 @@ namespace TeamsBackupTool
                             // stop and sets the job metadata to Stopped.
                             if (m_licStatus == ToolVersion.Unknown)
                             {
-                                EndSession(sessionService, sessionId, loggerDEL, "Failed", "Do Not Have License");
+                                EndSession(sessionService, sessionId, loggerExe, "Failed", "Do Not Have License");
                                 progress.SetJobStatus(JobExecutionStateEnum.Failed);
                             }
                             else if (m_licStatus == ToolVersion.Expire)
                             {
-                                EndSession(sessionService, sessionId, loggerDEL, "Failed", " License Has Been Expired");
+                                EndSession(sessionService, sessionId, loggerExe, "Failed", " License Has Been Expired");
                                 progress.SetJobStatus(JobExecutionStateEnum.Failed);
 
                             }
@@ -166,18 +166,18 @@ namespace TeamsBackupTool
                                     if (localJob != null) localJob.Status = JobExecutionStateEnum.Stopped;
                                     else loggerJob.WriteLog("[WARB]:not found any  Jobs");
                                 });
-                                EndSession(sessionService, sessionId, loggerDEL, "Stopped", "Job is Stopped by User");
+                                EndSession(sessionService, sessionId, loggerExe, "Stopped", "Job is Stopped by User");
                             }
 
                         }
                     }
                 }
-                catch (Exception item)
+                catch (Exception ex)
                 {
                     // Exceptions after the session has started end it as Failed with the reason,
                     // and the progress and metadata show the job as Failed.
-                    loggerDEL.WriteLog("[EXECEPTION]:" + item.Message);
-                    EndSession(sessionService, sessionId, loggerDEL, "Failed", item.Message);
+                    loggerExe.WriteLog("[EXECEPTION]:" + ex.Message);
+                    EndSession(sessionService, sessionId, loggerExe, "Failed", ex.Message);
                     progress.SetJobStatus(JobExecutionStateEnum.Failed);
                     UpdateJobMetadata(jobId, r =>
                     {
@@ -190,12 +190,12 @@ namespace TeamsBackupTool
              }
             catch (Exception ee)
             {
-                loggerDEL.WriteLog("[EXECEPTION]:" + ee.Message);
+                loggerExe.WriteLog("[EXECEPTION]:" + ee.Message);
             }
 
 
         }
-        private static void RunningBackup(JobModel job,ExecutionController ctrl, bool isDemo,LogGenerator logger, AttachmentManifest manifest, TeamsBackupProgressWriter progressWriter, GenericMappingFileStore<UserMapping> userMappingWriter , GenericMappingFileStore<TeamsMapping>  teamsMappingWriter, MigrationHistoryService histroyServer)
+        private static void RunningBackup(JobModel job,ExecutionController ctrl, bool isDemo,LogGenerator logger, AttachmentManifest manifest, TeamsBackupProgressWriter progressWriter, GenericMappingFileStore<UserMapping> userMappingWriter , GenericMappingFileStore<TeamsMapping>  teamsMappingWriter, MigrationHistoryService historyService)
         {
             try
             {
@@ -203,8 +203,8 @@ namespace TeamsBackupTool
                 // runs.
                 Dictionary<string, string> chatWithChannel = new Dictionary<string, string>();
 
-                var chatBackup = new EnumChatsBackup(job, ctrl, logger, isDemo, manifest, progressWriter ,userMappingWriter,histroyServer, chatWithChannel);
-                var channelBackup = new EnumChannelsBackup(job,ctrl, logger,isDemo,manifest,progressWriter, teamsMappingWriter, histroyServer);
+                var chatBackup = new EnumChatsBackup(job, ctrl, logger, isDemo, manifest, progressWriter ,userMappingWriter,historyService, chatWithChannel);
+                var channelBackup = new EnumChannelsBackup(job,ctrl, logger,isDemo,manifest,progressWriter, teamsMappingWriter, historyService);
 
                 
                 try
