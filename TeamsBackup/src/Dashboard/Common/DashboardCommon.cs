@@ -64,9 +64,9 @@ namespace Dashboard.Common
             set { SetProperty(ref _remark, value); OnPropertyChanged(nameof(IsInProgress)); OnPropertyChanged(nameof(ShowRemark)); }
         }
         public string? CategoryLabel { get => _categoryLabel; set { SetProperty(ref _categoryLabel, value); OnPropertyChanged(nameof(CategoryOrSizeDisplay)); } }
-        public string? SizeDisplay { get => TotalCount ?? null; }
-        public string? SuccessDisplay { get => SuccessCount ?? null; }
-        public string? FailedDisplay { get => FailedCount ?? null; }
+        public string? SizeDisplay { get => TotalCount; }
+        public string? SuccessDisplay { get => SuccessCount; }
+        public string? FailedDisplay { get => FailedCount; }
 
         /// <summary>
         /// Null, empty or whitespace-only category text falls back to SizeDisplay; for example,

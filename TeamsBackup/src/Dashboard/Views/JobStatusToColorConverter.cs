@@ -1,7 +1,7 @@
 /*
  * Maps a JobExecutionStateEnum value to a brush. Non-enum input, Ready and unmatched states all
- * share one fallback RGB. Complete and ForceComplete get the same brush, so the two finished
- * states look alike.
+ * share one fallback RGB. Completed and killed get the same brush, so the two finished states
+ * look alike.
  */
 using LocalOprations;
 using System;

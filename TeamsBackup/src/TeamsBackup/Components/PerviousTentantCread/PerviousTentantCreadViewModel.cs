@@ -142,12 +142,12 @@ namespace TeamsBackup.Components.PerviousTentantCread
 			// Matching is a case-insensitive substring test on DomainName: a search of " abc "
 			// trims to "abc" and keeps a domain containing "ABC". An empty or null search keeps
 			// every tenant.
-			string text = _search?.Trim() ?? string.Empty;
-			foreach (PerviousTentantCreadModel allTenant in AllTenants)
+			string filter = _search?.Trim() ?? string.Empty;
+			foreach (PerviousTentantCreadModel tenant in AllTenants)
 			{
-				if (string.IsNullOrEmpty(text) || allTenant.DomainName.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+				if (string.IsNullOrEmpty(filter) || tenant.DomainName.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
 				{
-					FilteredTenants.Add(allTenant);
+					FilteredTenants.Add(tenant);
 				}
 			}
 		}

@@ -287,7 +287,7 @@ namespace TeamsBackup.ViewModels.JobSteps
             // The saved teams are flattened into channel ids, so matching happens on channels, not
             // on team ids. Example: a saved team holding channels c1 and c2 checks exactly those
             // two channels in the new tree.
-            var selectedTeamIds = (context.TeamsSelected ?? new List<TeamWithChannels>())
+            var selectedChannelIds = (context.TeamsSelected ?? new List<TeamWithChannels>())
                 .SelectMany(t => t.Channels)
                 .Select(c => c.ChannelId)
                 .ToHashSet();
@@ -302,7 +302,7 @@ namespace TeamsBackup.ViewModels.JobSteps
             foreach (var team in _allTeams)
             {
                 foreach (var channel in team.Channels)
-                    channel.IsChecked = selectedTeamIds.Contains(channel.Id);
+                    channel.IsChecked = selectedChannelIds.Contains(channel.Id);
                 if (team.Channels.Count == 0)
                     team.IsChecked = savedTeamIds.Contains(team.Id);
             }
