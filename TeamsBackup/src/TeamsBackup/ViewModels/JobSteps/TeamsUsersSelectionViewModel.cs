@@ -287,7 +287,8 @@ namespace TeamsBackup.ViewModels.JobSteps
             // The saved teams are flattened into channel ids, so matching happens on channels, not
             // on team ids. Example: a saved team holding channels c1 and c2 checks exactly those
             // two channels in the new tree.
-            var selectedChannelIds = (context.TeamsSelected ?? new List<TeamWithChannels>())
+            var savedTeams = context.TeamsSelected ?? new List<TeamWithChannels>();
+            var selectedChannelIds = savedTeams
                 .SelectMany(t => t.Channels)
                 .Select(c => c.ChannelId)
                 .ToHashSet();
@@ -298,7 +299,7 @@ namespace TeamsBackup.ViewModels.JobSteps
 
             // Channel and user check states are assigned here; a team's state is set directly only
             // when it has no channels, matched on its team id.
-            var savedTeamIds = (context.TeamsSelected ?? new List<TeamWithChannels>()).Select(t => t.TeamId).ToHashSet();
+            var savedTeamIds = savedTeams.Select(t => t.TeamId).ToHashSet();
             foreach (var team in _allTeams)
             {
                 foreach (var channel in team.Channels)
